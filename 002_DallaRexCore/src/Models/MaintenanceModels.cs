@@ -129,6 +129,20 @@ namespace DallaRex.Core.Models
         public string OriginalStatus { get; set; } = string.Empty;
     }
 
+    public class StartupBackupEntry
+    {
+        public string Name { get; set; } = string.Empty;
+        public string Command { get; set; } = string.Empty;
+        public string Location { get; set; } = string.Empty;
+    }
+
+    public class RegistryBackupEntry
+    {
+        public string KeyPath { get; set; } = string.Empty;
+        public string ValueName { get; set; } = string.Empty;
+        public string OriginalValue { get; set; } = string.Empty;
+    }
+
     public class RestoreSnapshot
     {
         /// <summary>

@@ -1,0 +1,26 @@
+namespace DallaRex.Tests;
+
+/// <summary>Where the built projects and a test's own scratch folder are.</summary>
+internal static class TestPaths
+{
+    public static string RepoRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "DallaRex.sln")))
+                dir = dir.Parent;
+            return dir?.FullName ?? throw new InvalidOperationException("DallaRex.sln not found above the test output.");
+        }
+    }
+
+    /// <summary>The test output's configuration folder (Debug or Release), as the updater is built alike.</summary>
+    public static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+
+    public static string NewTempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "dallarex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
