@@ -17,6 +17,15 @@ internal static class TestPaths
     /// <summary>The test output's configuration folder (Debug or Release), as the updater is built alike.</summary>
     public static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static string NewTempDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "dallarex-tests", Guid.NewGuid().ToString("N"));
