@@ -1,0 +1,54 @@
+using System;
+using System.Threading.Tasks;
+using DallaRex.Services.Common;
+
+namespace DallaRex.Services.Remote;
+
+/// <summary>
+/// Isolates the PC with the Windows firewall (netsh advfirewall): all traffic is blocked except to
+/// and from the central server's address. Off Windows both calls return false.
+/// </summary>
+public class NetworkIsolationService : INetworkIsolationService
+{
+    private const string RuleName = "DallaRex_Isolation_AllowCentralServer";
+    private readonly string _centralServerAddress;
+
+    public bool IsIsolated { get; private set; }
+
+    /// <param name="centralServerAddress">The only address the isolated PC can still reach.</param>
+    public NetworkIsolationService(string centralServerAddress = "192.168.1.111")
+    {
+        _centralServerAddress = centralServerAddress;
+    }
+
+    public async Task<bool> IsolateEndpointAsync(string reason)
+    {
+        if (!OperatingSystem.IsWindows()) return false;
+        bool ok = await NetshAsync($"advfirewall firewall add rule name=\"{RuleName}\" dir=out action=allow remoteip={_centralServerAddress}")
+               && await NetshAsync($"advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow remoteip={_centralServerAddress}")
+               && await NetshAsync("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
+        if (ok) IsIsolated = true;
+        return ok;
+    }
+
+    public async Task<bool> UnisolateEndpointAsync()
+    {
+        if (!OperatingSystem.IsWindows()) return false;
+        bool ok = await NetshAsync("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound");
+        await NetshAsync($"advfirewall firewall delete rule name=\"{RuleName}\"");
+        if (ok) IsIsolated = false;
+        return ok;
+    }
+
+    private static async Task<bool> NetshAsync(string arguments)
+    {
+        try
+        {
+            return (await CommandRunner.RunAsync("netsh", arguments)).ExitCode == 0;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}
