@@ -40,15 +40,5 @@ public class NetworkIsolationService : INetworkIsolationService
         return ok;
     }
 
-    private static async Task<bool> NetshAsync(string arguments)
-    {
-        try
-        {
-            return (await CommandRunner.RunAsync("netsh", arguments)).ExitCode == 0;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    private static Task<bool> NetshAsync(string arguments) => CommandRunner.SucceedsAsync("netsh", arguments);
 }

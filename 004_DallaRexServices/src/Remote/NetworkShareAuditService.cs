@@ -31,14 +31,7 @@ public class NetworkShareAuditService : INetworkShareAuditService
     public async Task<bool> CloseShareAsync(string shareName)
     {
         if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(shareName)) return false;
-        try
-        {
-            return (await CommandRunner.RunAsync("net", $"share \"{shareName}\" /delete /y")).ExitCode == 0;
-        }
-        catch
-        {
-            return false;
-        }
+        return await CommandRunner.SucceedsAsync("net", $"share \"{shareName}\" /delete /y");
     }
 
     public async Task<int> CloseAllSharesAsync()

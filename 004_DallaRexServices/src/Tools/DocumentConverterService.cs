@@ -1,0 +1,136 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using DallaRex.Core.Models;
+using DallaRex.Services.Logging;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using PdfPageSize = UglyToad.PdfPig.Content.PageSize;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+
+namespace DallaRex.Services.Tools;
+
+/// <summary>Converts a document's text (see <see cref="DocumentTextReader"/>) to PDF, DOCX, TXT or HTML.</summary>
+public class DocumentConverterService : IDocumentConverterService
+{
+    private readonly IAppLogger? _logger;
+
+    public DocumentConverterService(IAppLogger? logger = null)
+    {
+        _logger = logger;
+    }
+
+    public event Action<int, int, string>? ProgressChanged;
+
+    public async Task<ImageConversionItem> ConvertSingleAsync(string path, DocumentConversionOptions options, CancellationToken cancellationToken)
+    {
+        var item = ConversionOutput.NewItem(path, "Document");
+        item.TargetDocFormat = options.TargetFormat;
+        try
+        {
+            string result = await Task.Run(() => Convert(path, options), cancellationToken);
+            ConversionOutput.MarkSuccess(item, result);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger?.LogError("DocumentConverter", "ConvertSingle", ex, path);
+            ConversionOutput.MarkFailure(item, ex);
+        }
+        ProgressChanged?.Invoke(1, 1, item.OriginalFileName);
+        return item;
+    }
+
+    private static string Convert(string path, DocumentConversionOptions options)
+    {
+        string format = options.TargetFormat.ToUpperInvariant();
+        if (format is not ("PDF" or "DOCX" or "TXT" or "HTML"))
+            throw new NotSupportedException($"Format de document necunoscut: {options.TargetFormat}.");
+
+        string text = DocumentTextReader.Read(path);
+        string target = ConversionOutput.UniquePath(path, options.OutputFolder, "." + format.ToLowerInvariant());
+        switch (format)
+        {
+            case "PDF": WritePdf(text, target); break;
+            case "DOCX": WriteDocx(text, target); break;
+            case "TXT": File.WriteAllText(target, text.Replace("\n", Environment.NewLine)); break;
+            default: WriteHtml(text, Path.GetFileNameWithoutExtension(path), target); break;
+        }
+        return target;
+    }
+
+    private static void WriteDocx(string text, string target)
+    {
+        using var doc = WordprocessingDocument.Create(target, WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new Document(new Body(text.Split('\n').Select(line =>
+            new Paragraph(new Run(new Text(line) { Space = SpaceProcessingModeValues.Preserve })))));
+    }
+
+    private static void WriteHtml(string text, string title, string target)
+    {
+        var html = new StringBuilder("<!DOCTYPE html>\n<html>\n<head><meta charset=\"utf-8\"><title>")
+            .Append(WebUtility.HtmlEncode(title)).Append("</title></head>\n<body>\n");
+        foreach (string line in text.Split('\n'))
+            html.Append("<p>").Append(WebUtility.HtmlEncode(line)).Append("</p>\n");
+        File.WriteAllText(target, html.Append("</body>\n</html>\n").ToString());
+    }
+
+    /// <summary>A4 pages in Helvetica 11pt, each paragraph word-wrapped to the margins, new pages as needed.</summary>
+    private static void WritePdf(string text, string target)
+    {
+        const double fontSize = 11, leading = 15, margin = 50;
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PdfPageSize.A4);
+        double right = page.PageSize.Width - margin, y = page.PageSize.Height - margin;
+
+        foreach (string paragraph in text.Split('\n'))
+        {
+            string rest = ToStandardFontText(paragraph);
+            do
+            {
+                // One letter per character: take those ending inside the margin, then break at the last space.
+                int fit = page.MeasureText(rest, fontSize, new PdfPoint(margin, y), font).TakeWhile(l => l.EndBaseLine.X <= right).Count();
+                string line = rest;
+                if (fit < rest.Length)
+                {
+                    int space = rest.LastIndexOf(' ', fit);
+                    line = rest.Substring(0, space > 0 ? space : Math.Max(fit, 1));
+                }
+                rest = rest.Substring(line.Length).TrimStart();
+
+                if (y < margin)
+                {
+                    page = builder.AddPage(PdfPageSize.A4);
+                    y = page.PageSize.Height - margin;
+                }
+                if (line.Length > 0) page.AddText(line, fontSize, new PdfPoint(margin, y), font);
+                y -= leading;
+            } while (rest.Length > 0);
+        }
+        File.WriteAllBytes(target, builder.Build());
+    }
+
+    /// <summary>
+    /// PdfPig's standard 14 fonts only encode printable ASCII: accented letters lose their marks
+    /// (ș -> s, ă -> a), other whitespace becomes a space and anything else becomes '?'.
+    /// </summary>
+    private static string ToStandardFontText(string line)
+    {
+        var result = new StringBuilder(line.Length);
+        foreach (char c in line.Replace("\t", "    ").Normalize(NormalizationForm.FormD))
+        {
+            if (c >= ' ' && c <= '~') result.Append(c);
+            else if (char.IsWhiteSpace(c)) result.Append(' ');
+            else if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) result.Append('?');
+        }
+        return result.ToString();
+    }
+}
