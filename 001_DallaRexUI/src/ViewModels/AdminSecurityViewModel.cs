@@ -56,8 +56,8 @@ public class AdminSecurityViewModel : ViewModelBase
 
             return _licenseService.CurrentLicense.Scope switch
             {
-                LicenseScope.InstallersAdmin => "💻 MOD ADMINISTRATOR (EXCLUSIV INSTALARE PROGRAME)",
-                LicenseScope.UsbAdmin => "💾 MOD ADMINISTRATOR (EXCLUSIV STICK-URI USB)",
+                LicenseScope.SoftwareOnly => "💻 MOD ADMINISTRATOR (EXCLUSIV INSTALARE PROGRAME)",
+                LicenseScope.UsbOnly => "💾 MOD ADMINISTRATOR (EXCLUSIV STICK-URI USB)",
                 _ => "👑 MOD ADMINISTRATOR FULL (CONTROL TOTAL 5 MODULE)"
             };
         }

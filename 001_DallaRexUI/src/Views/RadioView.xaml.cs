@@ -38,11 +38,13 @@ namespace DallaRex.UI.Views
             if (e.OldValue is ViewModels.RadioViewModel oldVm)
             {
                 oldVm.RequestReload -= OnRequestReload;
+                oldVm.RequestTogglePlay -= OnRequestTogglePlay;
                 oldVm.RequestSetVolume -= OnRequestSetVolume;
             }
             if (e.NewValue is ViewModels.RadioViewModel newVm)
             {
                 newVm.RequestReload += OnRequestReload;
+                newVm.RequestTogglePlay += OnRequestTogglePlay;
                 newVm.RequestSetVolume += OnRequestSetVolume;
             }
         }
@@ -68,6 +70,27 @@ namespace DallaRex.UI.Views
                         // script yet. In that case the call does nothing instead of throwing a
                         // script error.
                         await RadioWebView.CoreWebView2.ExecuteScriptAsync($"if(window.setPlayerVolume) window.setPlayerVolume({volume});");
+                    }
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>
+        /// Plays the page's audio when it is paused and pauses it otherwise, then tells the view
+        /// model what the page is doing now.
+        /// </summary>
+        private void OnRequestTogglePlay(object? sender, EventArgs e)
+        {
+            Dispatcher.Invoke(async () =>
+            {
+                try
+                {
+                    if (RadioWebView.CoreWebView2 != null && DataContext is ViewModels.RadioViewModel vm)
+                    {
+                        string playing = await RadioWebView.CoreWebView2.ExecuteScriptAsync(
+                            "(function(){const a=document.querySelector('audio');if(!a)return false;if(a.paused){a.play();return true;}a.pause();return false;})();");
+                        vm.IsPlaying = playing == "true";
                     }
                 }
                 catch { }
