@@ -696,14 +696,15 @@ public class BackupViewModel : ViewModelBase
 
         if (item.IsDirectory)
         {
-            // A double-click on a folder opens it. On a file it downloads SelectedCloudItem, which
-            // is assumed to be the clicked item, not the passed one.
+            // A double-click on a folder opens it. On a file it downloads the item it was handed,
+            // made the selection first, since the download works on SelectedCloudItem.
             string subPath = FtpBackupSyncService.CombinePaths(CurrentCloudPath, item.Name);
             await RefreshCloudDirectoryAsync(subPath);
         }
         else
         {
             // Download the file
+            SelectedCloudItem = item;
             await DownloadSelectedCloudItemAsync(false);
         }
     }
@@ -871,8 +872,6 @@ public class BackupViewModel : ViewModelBase
             try
             {
                 bool success = await _syncService.DownloadRemoteFileAsync(item.FullPath, targetFolder, progress);
-                // A false result sets no error message, so the status keeps showing the
-                // "downloading" text from before the call.
                 if (success)
                 {
                     CloudDownloadPercent = 100;
@@ -895,6 +894,10 @@ public class BackupViewModel : ViewModelBase
                         }
                         catch { }
                     }
+                }
+                else
+                {
+                    CloudDownloadStatus = $"❌ Descărcarea fișierului '{item.Name}' a eșuat.";
                 }
             }
             catch (Exception ex)

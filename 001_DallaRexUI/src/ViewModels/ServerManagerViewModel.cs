@@ -750,16 +750,14 @@ public class ServerManagerViewModel : ViewModelBase
             var newCard = new ServerCardItem(EditServer, new ServerLiveMetrics { ServerId = EditServer.Id });
             ServerCards.Add(newCard);
             SelectedServerCard = newCard;
+            existing = newCard;
         }
 
         await SaveAllServersAsync();
         IsEditingServer = false;
         SelectedTabIndex = 0; // Revino pe Dashboard
-        // Not awaited. SelectedServerCard is the new card after an add, but after an edit it may
-        // be a different server, and then that server is the one polled. Last() is only reached
-        // with no selection, and the collection is never empty there because of the add or the
-        // existing card.
-        _ = PollCardMetricsAsync(SelectedServerCard ?? ServerCards.Last());
+        // Not awaited. The card just saved is polled, whether it was added or edited.
+        _ = PollCardMetricsAsync(existing);
     }
 
     private async Task SaveAllServersAsync()
