@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using DallaRex.Core.Models;
 
 namespace DallaRex.Services.Tools;
@@ -30,7 +32,24 @@ internal static class ConversionOutput
         return candidate;
     }
 
-    public static void MarkSuccess(ImageConversionItem item, string resultPath)
+    /// <summary>
+    /// Runs the conversion off the caller's thread and marks the item with its outcome. A failure is
+    /// marked, not thrown; only cancellation goes through, since the view model stops on it.
+    /// </summary>
+    public static async Task RunAsync(ImageConversionItem item, Func<string> convert, CancellationToken cancellationToken, Action<Exception>? onFailure = null)
+    {
+        try
+        {
+            MarkSuccess(item, await Task.Run(convert, cancellationToken));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            onFailure?.Invoke(ex);
+            MarkFailure(item, ex);
+        }
+    }
+
+    private static void MarkSuccess(ImageConversionItem item, string resultPath)
     {
         item.ResultPath = resultPath;
         item.ResultSizeBytes = new FileInfo(resultPath).Length;
@@ -39,7 +58,7 @@ internal static class ConversionOutput
         item.IsSuccess = true;
     }
 
-    public static void MarkFailure(ImageConversionItem item, Exception ex)
+    private static void MarkFailure(ImageConversionItem item, Exception ex)
     {
         item.Status = "Eroare";
         item.StatusColor = "#EF4444";

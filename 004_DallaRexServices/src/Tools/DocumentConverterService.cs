@@ -34,16 +34,8 @@ public class DocumentConverterService : IDocumentConverterService
     {
         var item = ConversionOutput.NewItem(path, "Document");
         item.TargetDocFormat = options.TargetFormat;
-        try
-        {
-            string result = await Task.Run(() => Convert(path, options), cancellationToken);
-            ConversionOutput.MarkSuccess(item, result);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger?.LogError("DocumentConverter", "ConvertSingle", ex, path);
-            ConversionOutput.MarkFailure(item, ex);
-        }
+        await ConversionOutput.RunAsync(item, () => Convert(path, options), cancellationToken,
+            ex => _logger?.LogError("DocumentConverter", "ConvertSingle", ex, path));
         ProgressChanged?.Invoke(1, 1, item.OriginalFileName);
         return item;
     }

@@ -27,15 +27,7 @@ public class ImageConverterService : IImageConverterService
     {
         var item = ConversionOutput.NewItem(path, "Image");
         item.TargetFormat = options.TargetFormat;
-        try
-        {
-            string result = await Task.Run(() => Convert(path, options), cancellationToken);
-            ConversionOutput.MarkSuccess(item, result);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            ConversionOutput.MarkFailure(item, ex);
-        }
+        await ConversionOutput.RunAsync(item, () => Convert(path, options), cancellationToken);
         ProgressChanged?.Invoke(1, 1, item.OriginalFileName);
         return item;
     }
