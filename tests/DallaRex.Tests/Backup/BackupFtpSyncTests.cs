@@ -72,7 +72,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     [Theory]
     [InlineData(BackupFtpServer.Password, true, "reușită")]
     [InlineData("wrong", false, "parolă greșită")]
-    public async Task BackupTestConnection_ReportsTheLoginResult(string password, bool expected, string reason)
+    public async Task TestConnectionReportsTheLoginResult(string password, bool expected, string reason)
     {
         var (ok, message) = await new FtpBackupSyncService(null).TestConnectionAsync(NewConfig(password));
 
@@ -84,7 +84,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     [InlineData("upload_only")]
     [InlineData("download_only")]
     [InlineData("twoway")]
-    public async Task BackupSync_MovesNewAndNewerFilesByModeOnce(string mode)
+    public async Task SyncMovesNewAndNewerFilesByModeOnce(string mode)
     {
         bool up = mode != "download_only", down = mode != "upload_only";
         Write(Local("sub/local.txt"), "L", Newer);
@@ -126,7 +126,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     }
 
     [Fact]
-    public async Task BackupVersioning_KeepsTheNewestMaxVersionsOfOverwrittenFiles()
+    public async Task VersioningKeepsTheNewestMaxVersionsOfOverwrittenFiles()
     {
         var service = NewService(c => { c.SyncMode = "download_only"; c.MaxVersionsPerFile = 2; });
         Write(Remote("doc.txt"), "remote", Newer);
@@ -143,7 +143,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     }
 
     [Fact]
-    public async Task BackupStopSync_CancelsAnUploadSlowedByTheBandwidthLimit()
+    public async Task StopSyncCancelsAnUploadSlowedByTheBandwidthLimit()
     {
         File.WriteAllBytes(Local("big.bin"), new byte[2 * 1024 * 1024]);
         var service = NewService(c => { c.SyncMode = "upload_only"; c.BandwidthLimitKbps = 64; });
@@ -163,7 +163,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     }
 
     [Fact]
-    public async Task BackupAutoSync_SyncsByItselfUntilTurnedOff()
+    public async Task AutoSyncSyncsByItselfUntilTurnedOff()
     {
         Write(Local("auto.txt"), "auto", Newer);
         var service = NewService(c => { c.SyncMode = "upload_only"; c.AutoSync = true; c.CheckIntervalSeconds = 1; });
@@ -182,7 +182,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     }
 
     [Fact]
-    public async Task BackupCloudExplorer_ListsAndDownloadsFilesAndTrees()
+    public async Task CloudExplorerListsAndDownloadsFilesAndTrees()
     {
         Write(Remote("dir/a.bin"), new string('a', 10), Newer);
         Write(Remote("dir/sub/b.bin"), new string('b', 20), Newer);
@@ -203,7 +203,7 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
     }
 
     [Fact]
-    public void BackupConfig_SavesAndLoadsEveryField()
+    public void ConfigSavesAndLoadsEveryField()
     {
         var config = new BackupConfig
         {

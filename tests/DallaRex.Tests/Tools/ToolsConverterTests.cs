@@ -32,7 +32,7 @@ public class ToolsConverterTests
     [InlineData("GIF", MagickFormat.Gif)]
     [InlineData("TIFF", MagickFormat.Tiff)]
     [InlineData("ICO", MagickFormat.Ico)]
-    public async Task ToolsImageConvertsToEachFormat(string target, MagickFormat expected)
+    public async Task ImageConvertsToEachFormat(string target, MagickFormat expected)
     {
         string dir = TestPaths.NewTempDir(), source = Path.Combine(dir, "logo.png"), output = Path.Combine(dir, "out");
         using (var image = new MagickImage(MagickColors.Transparent, 300, 200)) image.Write(source);
@@ -55,7 +55,7 @@ public class ToolsConverterTests
 
     [Theory]
     [MemberData(nameof(DocumentCases))]
-    public async Task ToolsDocumentKeepsItsTextInEachFormat(string inputExt, string target)
+    public async Task DocumentKeepsItsTextInEachFormat(string inputExt, string target)
     {
         string dir = TestPaths.NewTempDir(), source = Path.Combine(dir, "raport" + inputExt);
         WriteInput(source);
@@ -71,7 +71,7 @@ public class ToolsConverterTests
     }
 
     [Fact]
-    public async Task ToolsPdfWrapsLongParagraphsOntoNewPages()
+    public async Task PdfWrapsLongParagraphsOntoNewPages()
     {
         string dir = TestPaths.NewTempDir(), source = Path.Combine(dir, "lung.txt");
         var words = Enumerable.Range(1, 1500).Select(i => "cuvant" + i).ToArray();
@@ -86,7 +86,7 @@ public class ToolsConverterTests
     }
 
     [Fact]
-    public async Task ToolsConvertersNeverOverwriteAndReportFailures()
+    public async Task ConvertersNeverOverwriteAndReportFailures()
     {
         string dir = TestPaths.NewTempDir(), photo = Path.Combine(dir, "photo.png");
         using (var image = new MagickImage(MagickColors.Red, 8, 8)) image.Write(photo);

@@ -11,7 +11,7 @@ public class ToolsUtilityTests
     [InlineData("", "Calculat cu succes", "#10B981")]
     [InlineData(" A9993E364706816ABA3E25717850C26C9CD0D89D ", "✓ Identic (Autentic)", "#10B981")]
     [InlineData("900150983cd24fb0d6963f7d28e17f73", "⚠ Discrepanță (Modificat/Corupt)", "#EF4444")]
-    public async Task ToolsHashesKnownContentAndComparesExpected(string expected, string status, string color)
+    public async Task HashesKnownContentAndComparesExpected(string expected, string status, string color)
     {
         string file = Path.Combine(TestPaths.NewTempDir(), "abc.txt");
         File.WriteAllText(file, "abc");
@@ -26,7 +26,7 @@ public class ToolsUtilityTests
     }
 
     [Fact]
-    public async Task ToolsRenamePreviewsAndAppliesSkippingClashes()
+    public async Task RenamePreviewsAndAppliesSkippingClashes()
     {
         string dir = TestPaths.NewTempDir();
         var paths = new[] { "photo-a.txt", "photo-b.txt" }.Select(n => Path.Combine(dir, n)).ToList();
@@ -48,7 +48,7 @@ public class ToolsUtilityTests
     }
 
     [Fact]
-    public async Task ToolsDnsReadsThisMachinesResolverAndAppliesOnlyOnWindows()
+    public async Task DnsReadsThisMachinesResolverAndAppliesOnlyOnWindows()
     {
         var service = new DnsManagerService();
         var servers = File.ReadAllLines("/etc/resolv.conf")
