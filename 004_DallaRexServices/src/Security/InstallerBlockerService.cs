@@ -10,13 +10,15 @@ namespace DallaRex.Services.Security;
 
 /// <summary>
 /// While enabled, checks the running processes every second and ends those with an installer's
-/// name (msiexec, setup*, *install*). The project's own processes are never touched, and nothing
-/// is ended while an upgrade of the app is in progress.
+/// name (msiexec, setup*, *install*). The project's own processes and Windows' own servicing
+/// processes are never touched, and nothing is ended while an upgrade of the app is in progress.
 /// </summary>
 public class InstallerBlockerService : IInstallerBlockerService
 {
     private const int MaxEvents = 100;
     private static readonly string[] OwnProcessNames = { "DallaRex", "DallaRexUpdater" };
+    /// <summary>Windows Update and Store servicing processes whose names hold "install".</summary>
+    private static readonly string[] WindowsProcessNames = { "TrustedInstaller", "InstallAgent", "InstallAgentUserBroker" };
 
     private readonly object _lock = new();
     private readonly List<BlockedEventInfo> _events = new();
@@ -91,7 +93,7 @@ public class InstallerBlockerService : IInstallerBlockerService
                 {
                     string name = process.ProcessName;
                     if (process.Id == Environment.ProcessId || !IsInstallerName(name) ||
-                        OwnProcessNames.Any(own => name.Equals(own, StringComparison.OrdinalIgnoreCase)))
+                        OwnProcessNames.Concat(WindowsProcessNames).Any(own => name.Equals(own, StringComparison.OrdinalIgnoreCase)))
                     {
                         continue;
                     }

@@ -25,11 +25,13 @@ public class InstallerBlockerServiceTests
         var raised = new List<BlockedEventInfo>();
         service.InstallerBlocked += (_, info) => raised.Add(info);
         using var installer = StartFakeInstaller("setup_test");
+        using var windowsService = StartFakeInstaller("TrustedInstaller");
         try
         {
             service.EnableProtection();
 
             Assert.True(installer.WaitForExit(10000), "the installer was not ended");
+            Assert.False(windowsService.HasExited, "Windows' own servicing process was ended");
             Thread.Sleep(200);
             Assert.Equal("setup_test", Assert.Single(raised).ProcessName);
             Assert.Equal("setup_test", service.RecentEvents[0].ProcessName);
@@ -43,6 +45,7 @@ public class InstallerBlockerServiceTests
         {
             service.DisableProtection();
             if (!installer.HasExited) installer.Kill();
+            if (!windowsService.HasExited) windowsService.Kill();
         }
     }
 
