@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using DallaRex.Services.Common;
 
 namespace DallaRex.Services.Backup;
 
@@ -11,8 +12,7 @@ public class BackupConfig
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>Folder of the config, the backup log and the kept versions; tests point it elsewhere.</summary>
-    public static string ConfigDirectory { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRex");
+    public static string ConfigDirectory { get; set; } = AppDataFolder.Default;
 
     private static string ConfigFilePath => Path.Combine(ConfigDirectory, "backup_config.json");
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using DallaRex.Services.Common;
 
 namespace DallaRex.Services.Logging;
 
@@ -11,8 +12,7 @@ namespace DallaRex.Services.Logging;
 public class AppLogger : IAppLogger
 {
     private static readonly object FileLock = new();
-    private readonly string _logFile = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRex", "Logs", "dallarex.log");
+    private readonly string _logFile = Path.Combine(AppDataFolder.Default, "Logs", "dallarex.log");
 
     public void LogError(string source, string action, Exception ex, string? details = null)
     {

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using DallaRex.Core.Models;
 using DallaRex.Core.Security;
+using DallaRex.Services.Common;
 using Microsoft.Win32;
 
 namespace DallaRex.Services.Security;
@@ -26,7 +27,7 @@ public class LicenseService : ILicenseService
 
     public LicenseService(string? dataDirectory = null)
     {
-        string dir = dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRex");
+        string dir = dataDirectory ?? AppDataFolder.Default;
         _licenseFile = Path.Combine(dir, "license.json");
         CurrentLicense = FreeLicense();
 

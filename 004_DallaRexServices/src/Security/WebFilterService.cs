@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using DallaRex.Services.Common;
 
 namespace DallaRex.Services.Security;
 
@@ -59,7 +60,7 @@ public class WebFilterService : IWebFilterService
             : "/etc/hosts");
         _listenerPort = listenerPort;
         _serverUrl = serverUrl.TrimEnd('/');
-        _domainsFile = Path.Combine(dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRex"), "webfilter_domains.json");
+        _domainsFile = Path.Combine(dataDirectory ?? AppDataFolder.Default, "webfilter_domains.json");
 
         try
         {

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using DallaRex.Core.Models;
+using DallaRex.Services.Common;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -32,7 +33,7 @@ public class SshServerManagerService : ISshServerManagerService
     /// <param name="dataFolder">Where servers.json and ssh_snippets.json live; LocalApplicationData/DallaRex by default.</param>
     public SshServerManagerService(string? dataFolder = null)
     {
-        string folder = dataFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaRex");
+        string folder = dataFolder ?? AppDataFolder.Default;
         _serversFile = Path.Combine(folder, "servers.json");
         _snippetsFile = Path.Combine(folder, "ssh_snippets.json");
     }
@@ -193,14 +194,5 @@ public class SshServerManagerService : ISshServerManagerService
         if (!File.Exists(file)) return new List<T>();
         await using var stream = File.OpenRead(file);
         return await JsonSerializer.DeserializeAsync<List<T>>(stream) ?? new List<T>();
-    }
-
-    /// <summary>
-    /// Hands each report straight to the callback, on SSH.NET's own thread and before the transfer
-    /// returns (Progress&lt;T&gt; would post it later to the caller's context).
-    /// </summary>
-    private sealed class InlineProgress<TReport>(Action<TReport> report) : IProgress<TReport>
-    {
-        public void Report(TReport value) => report(value);
     }
 }
