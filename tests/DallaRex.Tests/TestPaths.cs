@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+
 namespace DallaRex.Tests;
 
 /// <summary>Where the built projects and a test's own scratch folder are.</summary>
@@ -24,6 +27,30 @@ internal static class TestPaths
         int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>
+    /// Waits until the server accepts connections on the loopback port. When it exits or the time
+    /// runs out, it is ended and the start fails with the given reason.
+    /// </summary>
+    public static void WaitForListener(Process server, int port, TimeSpan timeout, Func<string> failure)
+    {
+        for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(100))
+        {
+            try
+            {
+                using var probe = new TcpClient("127.0.0.1", port);
+                return;
+            }
+            catch (SocketException) when (!server.HasExited && watch.Elapsed < timeout)
+            {
+            }
+            catch (SocketException)
+            {
+                server.Kill(true);
+                throw new InvalidOperationException(failure());
+            }
+        }
     }
 
     public static string NewTempDir()

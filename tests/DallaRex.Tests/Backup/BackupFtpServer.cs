@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace DallaRex.Tests.Backup;
 
@@ -32,25 +30,8 @@ public sealed class BackupFtpServer : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
 
-        for (var watch = Stopwatch.StartNew(); ; Thread.Sleep(100))
-        {
-            if (_process.HasExited)
-                throw new InvalidOperationException($"pyftpdlib exited with code {_process.ExitCode}.");
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-                return;
-            }
-            catch (SocketException) when (watch.Elapsed < TimeSpan.FromSeconds(15))
-            {
-            }
-            catch
-            {
-                _process.Kill(true);
-                throw;
-            }
-        }
+        TestPaths.WaitForListener(_process, Port, TimeSpan.FromSeconds(15),
+            () => _process.HasExited ? $"pyftpdlib exited with code {_process.ExitCode}." : "pyftpdlib did not answer.");
     }
 
     public void Dispose()

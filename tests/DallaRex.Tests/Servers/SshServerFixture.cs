@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using DallaRex.Core.Models;
 
 namespace DallaRex.Tests.Servers;
@@ -39,21 +38,8 @@ public sealed class SshServerFixture : IDisposable
 
         string log = Path.Combine(Dir, "sshd.log");
         _sshd = Process.Start("/usr/sbin/sshd", ["-D", "-f", Path.Combine(Dir, "sshd_config"), "-E", log]);
-        for (var until = DateTime.Now.AddSeconds(10); ; Thread.Sleep(100))
-        {
-            try
-            {
-                using var probe = new TcpClient("127.0.0.1", Port);
-                return;
-            }
-            catch (SocketException) when (!_sshd.HasExited && DateTime.Now < until)
-            {
-            }
-            catch (SocketException)
-            {
-                throw new InvalidOperationException("sshd did not start: " + (File.Exists(log) ? File.ReadAllText(log) : "no log"));
-            }
-        }
+        TestPaths.WaitForListener(_sshd, Port, TimeSpan.FromSeconds(10),
+            () => "sshd did not start: " + (File.Exists(log) ? File.ReadAllText(log) : "no log"));
     }
 
     public ServerConnectionInfo Server(string keyFile = "client_key", string passphrase = "") => new()
