@@ -193,8 +193,8 @@ public partial class App : Application
             }
         };
 
-        // When started minimized, the window is built and set as MainWindow so the show event can
-        // reach it, but Show is not called.
+        // When started minimized, the window is shown minimized once so that its Loaded handler
+        // subscribes the notifications and then hides it to the tray.
         bool startMinimized = e.Args.Any(a =>
             a.Equals("--minimized", StringComparison.OrdinalIgnoreCase) ||
             a.Equals("-minimized", StringComparison.OrdinalIgnoreCase) ||
@@ -205,10 +205,11 @@ public partial class App : Application
         var mainWindow = new MainWindow(startMinimized);
         MainWindow = mainWindow;
 
-        if (!startMinimized)
+        if (startMinimized)
         {
-            mainWindow.Show();
+            mainWindow.WindowState = WindowState.Minimized;
         }
+        mainWindow.Show();
     }
 
     /// <summary>
