@@ -284,6 +284,9 @@ public class AdminSecurityViewModel : ViewModelBase
     public ICommand SaveNasConfigCommand { get; }
     public ICommand ToggleNasPasswordVisibilityCommand { get; }
 
+    /// <summary>Raised after the NAS account is saved, so the Backup page takes it over.</summary>
+    public event Action<DallaRex.Services.Backup.BackupConfig>? NasConfigSaved;
+
     public AdminSecurityViewModel(
         ILicenseService licenseService,
         IInstallerBlockerService installerBlockerService,
@@ -955,6 +958,7 @@ public class AdminSecurityViewModel : ViewModelBase
             config.PassiveMode = NasPassiveMode;
             config.AdminLocked = NasAdminLocked;
             config.Save();
+            NasConfigSaved?.Invoke(config);
 
             NasStatusMessage = "✅ Configurația NAS a fost salvată și blocată securizat pe această stație!";
             NasTestSuccess = true;

@@ -1329,6 +1329,8 @@ public class BackupViewModel : ViewModelBase
 
         var cfg = _syncService.Config;
 
+        cfg.LocalDir = LocalDir;
+        cfg.SyncMode = SelectedSyncMode;
         cfg.CheckIntervalSeconds = intervalVal;
         cfg.Autostart = Autostart;
         cfg.StartMinimized = StartMinimized;

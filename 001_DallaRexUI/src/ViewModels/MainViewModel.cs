@@ -50,6 +50,7 @@ public class MainViewModel : ViewModelBase
         AdminSecurityViewModel = new AdminSecurityViewModel(licenseService, new InstallerBlockerService(), new UsbStorageBlockerService(),
             new SystemRestrictionService(), new WebFilterService(), new NetworkIsolationService(), new NetworkShareAuditService(),
             new EndpointAgentService(licenseService));
+        AdminSecurityViewModel.NasConfigSaved += BackupViewModel.ApplyCloudNasConfig;
         ServerManagerViewModel = new ServerManagerViewModel(new SshServerManagerService(), logger, DomainAndServerProtectionService.Instance);
         RadioViewModel = new RadioViewModel(logger);
 
