@@ -47,6 +47,13 @@ public class ServerManagerViewModel : ViewModelBase
                     // restarts at the root for a newly selected server.
                     _ = LoadRemoteSftpAsync("/");
                 }
+                else
+                {
+                    // On another tab the old server's listing is dropped, so the SFTP tab lists
+                    // the newly selected server from the root when it opens.
+                    RemoteFiles.Clear();
+                    RemoteCurrentPath = "/";
+                }
             }
         }
     }
@@ -219,8 +226,8 @@ public class ServerManagerViewModel : ViewModelBase
     public string RemoteCurrentPath
     {
         get => _remoteCurrentPath;
-        // Only set by LoadRemoteSftpAsync after a listing succeeds, so it always names the last
-        // folder that loaded without error.
+        // Set by LoadRemoteSftpAsync after a listing succeeds, so it names the last folder that
+        // loaded without error, and reset to "/" when another server is selected.
         set => SetField(ref _remoteCurrentPath, value);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using DallaRex.Core.Models;
 using DallaRex.UI.ViewModels;
 
 namespace DallaRex.UI.Views
@@ -58,6 +59,23 @@ namespace DallaRex.UI.Views
         private void SetTab(int idx)
         {
             if (DataContext is ServerManagerViewModel vm) vm.SelectedTabIndex = idx;
+        }
+
+        /// <summary>
+        /// A double-click on a folder row opens it; rows are found by the clicked element's data,
+        /// so a double-click on a file or on empty space does nothing.
+        /// </summary>
+        private void LocalFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (DataContext is ServerManagerViewModel vm && (e.OriginalSource as FrameworkElement)?.DataContext is SftpRemoteItem { IsDirectory: true } folder)
+                vm.LocalCurrentPath = folder.FullPath;
+        }
+
+        /// <summary>async void is safe here: LoadRemoteSftpAsync catches its own failures.</summary>
+        private async void RemoteFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (DataContext is ServerManagerViewModel vm && (e.OriginalSource as FrameworkElement)?.DataContext is SftpRemoteItem { IsDirectory: true } folder)
+                await vm.LoadRemoteSftpAsync(folder.FullPath);
         }
 
         private void TerminalInput_KeyDown(object sender, KeyEventArgs e)
