@@ -77,8 +77,8 @@ namespace DallaRex.UI.Views
         }
 
         /// <summary>
-        /// Plays the page's audio when it is paused and pauses it otherwise, then tells the view
-        /// model what the page is doing now.
+        /// Plays the page's audio when it is paused and pauses it otherwise. The view model learns
+        /// what the page then does from its playing and pause events (see RadioView_Loaded).
         /// </summary>
         private void OnRequestTogglePlay(object? sender, EventArgs e)
         {
@@ -86,11 +86,10 @@ namespace DallaRex.UI.Views
             {
                 try
                 {
-                    if (RadioWebView.CoreWebView2 != null && DataContext is ViewModels.RadioViewModel vm)
+                    if (RadioWebView.CoreWebView2 != null)
                     {
-                        string playing = await RadioWebView.CoreWebView2.ExecuteScriptAsync(
-                            "(function(){const a=document.querySelector('audio');if(!a)return false;if(a.paused){a.play();return true;}a.pause();return false;})();");
-                        vm.IsPlaying = playing == "true";
+                        await RadioWebView.CoreWebView2.ExecuteScriptAsync(
+                            "(function(){const a=document.querySelector('audio');if(!a)return;if(a.paused)a.play();else a.pause();})();");
                     }
                 }
                 catch { }
@@ -153,8 +152,11 @@ namespace DallaRex.UI.Views
                 Directory.CreateDirectory(userDataFolder);
 
                 // Passing null as the browser folder uses the installed WebView2 runtime. If the
-                // runtime is missing, this throws and the fallback overlay is shown.
-                var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
+                // runtime is missing, this throws and the fallback overlay is shown. The autoplay
+                // argument lets the app's own button start playback, which the browser otherwise
+                // refuses without a click inside the page.
+                var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder,
+                    new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required"));
                 // The environment must exist before this call, because the user data folder cannot
                 // be changed once the control has created its browser.
                 await RadioWebView.EnsureCoreWebView2Async(environment);
@@ -178,6 +180,16 @@ namespace DallaRex.UI.Views
                     // reuses elements by id, so running it again does not duplicate the injected
                     // UI.
                     await RadioWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(jsInjector);
+
+                    // Each new document starts as not playing, then reports every audio element's
+                    // playing and pause events, so IsPlaying follows the page whoever starts or
+                    // stops the audio.
+                    await RadioWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
+                        "window.chrome?.webview?.postMessage(false);['playing','pause'].forEach(t=>document.addEventListener(t,e=>window.chrome?.webview?.postMessage(!e.target.paused),true));");
+                    RadioWebView.CoreWebView2.WebMessageReceived += (_, args) =>
+                    {
+                        if (DataContext is ViewModels.RadioViewModel model) model.IsPlaying = args.WebMessageAsJson == "true";
+                    };
 
                     // Adăugam handler pentru NavigationCompleted ca sa aplicam garantat scriptul pe player-ul integrat
                     RadioWebView.NavigationCompleted += RadioWebView_NavigationCompleted;
