@@ -535,7 +535,8 @@ public class ServerManagerViewModel : ViewModelBase
         try
         {
             var metrics = await _sshService.PollMetricsAsync(card.Info);
-            // On failure the card keeps its previous metrics. The error is only logged.
+            // A server that cannot be connected to comes back offline. On any other failure the
+            // card keeps its previous metrics and the error is only logged.
             card.Metrics = metrics;
         }
         catch (Exception ex)

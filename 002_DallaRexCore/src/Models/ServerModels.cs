@@ -42,7 +42,7 @@ public class ServerLiveMetrics
     public long DiskUsedBytes { get; set; }
     public long DiskTotalBytes { get; set; }
     public TimeSpan Uptime { get; set; }
-    /// <summary>When the figures were read; null before the first successful poll.</summary>
+    /// <summary>When the server was last polled; null before the first poll.</summary>
     public DateTime? LastUpdated { get; set; }
 }
 

@@ -62,14 +62,26 @@ public class SshServerManagerService : ISshServerManagerService
         };
     }
 
-    /// <summary>Reads the figures from a Linux server; throws when it cannot be reached or read.</summary>
-    public Task<ServerLiveMetrics> PollMetricsAsync(ServerConnectionInfo info) =>
-        RunAsync(info, c => new SshClient(c), async client =>
+    /// <summary>
+    /// Reads the figures from a Linux server. A server that cannot be connected to comes back
+    /// offline; other failures, such as output that cannot be read, throw.
+    /// </summary>
+    public async Task<ServerLiveMetrics> PollMetricsAsync(ServerConnectionInfo info)
+    {
+        try
         {
-            using var command = client.CreateCommand(MetricsCommand);
-            await command.ExecuteAsync();
-            return ParseMetrics(info.Id, command.Result);
-        });
+            return await RunAsync(info, c => new SshClient(c), async client =>
+            {
+                using var command = client.CreateCommand(MetricsCommand);
+                await command.ExecuteAsync();
+                return ParseMetrics(info.Id, command.Result);
+            });
+        }
+        catch (IOException)
+        {
+            return new ServerLiveMetrics { ServerId = info.Id, IsOnline = false, LastUpdated = DateTime.Now };
+        }
+    }
 
     /// <summary>Runs the command and returns its output followed by its error output.</summary>
     public Task<string> ExecuteCommandAsync(ServerConnectionInfo info, string command, int timeoutSeconds) =>
@@ -111,13 +123,26 @@ public class SshServerManagerService : ISshServerManagerService
             return true;
         });
 
-    /// <summary>Fetches the remote file into the local folder under its own name; progress gets the bytes read so far.</summary>
+    /// <summary>
+    /// Fetches the remote file into the local folder under its own name; progress gets the bytes
+    /// read so far. The file is written beside it first, so a failed download leaves the folder as it was.
+    /// </summary>
     public Task DownloadFileAsync(ServerConnectionInfo info, string remotePath, string localDir, Action<ulong> progress) =>
         RunAsync(info, c => new SftpClient(c), async client =>
         {
-            await using var stream = File.Create(Path.Combine(localDir, remotePath[(remotePath.LastIndexOf('/') + 1)..]));
-            await client.DownloadFileAsync(remotePath, stream,
-                new InlineProgress<DownloadFileProgressReport>(r => progress(r.TotalBytesDownloaded)), CancellationToken.None);
+            string target = Path.Combine(localDir, remotePath[(remotePath.LastIndexOf('/') + 1)..]);
+            string partial = target + ".dallarex-part";
+            try
+            {
+                await using (var stream = File.Create(partial))
+                    await client.DownloadFileAsync(remotePath, stream,
+                        new InlineProgress<DownloadFileProgressReport>(r => progress(r.TotalBytesDownloaded)), CancellationToken.None);
+                File.Move(partial, target, true);
+            }
+            finally
+            {
+                File.Delete(partial);
+            }
             return true;
         });
 

@@ -44,12 +44,27 @@ public class SshServerManagerTests : IClassFixture<SshServerFixture>
     }
 
     [Fact]
-    public async Task UnreachableServerMakesThePollThrow()
+    public async Task UnreachableServerComesBackOffline()
     {
         var server = _sshd.Server();
         server.Port = TestPaths.FreePort();
 
-        await Assert.ThrowsAsync<IOException>(() => _service.PollMetricsAsync(server));
+        var m = await _service.PollMetricsAsync(server);
+
+        Assert.Equal((server.Id, false), (m.ServerId, m.IsOnline));
+        Assert.InRange(m.LastUpdated!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now);
+    }
+
+    [Fact]
+    public async Task FailedDownloadLeavesTheLocalFileAlone()
+    {
+        string local = TestPaths.NewTempDir(), remote = TestPaths.NewTempDir();
+        File.WriteAllText(Path.Combine(local, "lipsa.txt"), "local");
+
+        await Assert.ThrowsAnyAsync<Exception>(() => _service.DownloadFileAsync(_sshd.Server(), remote + "/lipsa.txt", local, _ => { }));
+
+        Assert.Equal(new[] { Path.Combine(local, "lipsa.txt") }, Directory.GetFiles(local));
+        Assert.Equal("local", File.ReadAllText(Path.Combine(local, "lipsa.txt")));
     }
 
     [Fact]
