@@ -53,13 +53,15 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
         IgnorePatterns = new() { "*.tmp" }
     };
 
-    /// <summary>A service that loads the saved config, as the view model's does.</summary>
+    /// <summary>A service that loads the saved config for syncing, as the view model's does at start.</summary>
     private FtpBackupSyncService NewService(Action<BackupConfig> edit)
     {
         var config = NewConfig();
         edit(config);
         config.Save();
-        return new FtpBackupSyncService(null);
+        var service = new FtpBackupSyncService(null);
+        service.ReloadConfig();
+        return service;
     }
 
     private static void Write(string path, string text, DateTime utc)
@@ -179,6 +181,24 @@ public sealed class BackupFtpSyncTests : IClassFixture<BackupFtpServer>, IDispos
         Write(Local("later.txt"), "later", Newer);
         await Task.Delay(2500);
         Assert.False(File.Exists(Remote("later.txt")));
+    }
+
+    [Fact]
+    public async Task ServiceMadeForAConnectionTestNeverSyncs()
+    {
+        Write(Local("auto.txt"), "auto", Newer);
+        var saved = NewConfig();
+        saved.SyncMode = "upload_only";
+        saved.AutoSync = true;
+        saved.CheckIntervalSeconds = 1;
+        saved.Save();
+
+        var tester = new FtpBackupSyncService(null);
+        Assert.True((await tester.TestConnectionAsync(NewConfig())).Item1);
+        await Task.Delay(2500);
+
+        Assert.False(File.Exists(Remote("auto.txt")));
+        GC.KeepAlive(tester);
     }
 
     [Fact]
