@@ -19,6 +19,10 @@ public class NetworkIsolationService : INetworkIsolationService
     public NetworkIsolationService(string centralServerAddress = "192.168.1.111")
     {
         _centralServerAddress = centralServerAddress;
+        // The quarantine outlives a restart in the firewall, so the state is read back from its
+        // rule. Task.Run keeps the wait off the caller's (UI) synchronization context.
+        IsIsolated = OperatingSystem.IsWindows()
+            && Task.Run(() => NetshAsync($"advfirewall firewall show rule name=\"{RuleName}\"")).GetAwaiter().GetResult();
     }
 
     public async Task<bool> IsolateEndpointAsync(string reason)

@@ -39,7 +39,10 @@ public class BatchRenamerService : IBatchRenamerService
             foreach (var item in snapshot)
             {
                 string target = Path.Combine(Path.GetDirectoryName(item.OriginalPath) ?? string.Empty, item.NewName);
-                if (File.Exists(target) || Directory.Exists(target))
+                // An unchanged name is left alone. A case-only rename finds the same file where
+                // names ignore case (Windows), so only another file counts as a clash.
+                if (target == item.OriginalPath) continue;
+                if (!string.Equals(target, item.OriginalPath, StringComparison.OrdinalIgnoreCase) && (File.Exists(target) || Directory.Exists(target)))
                 {
                     item.Status = "Omis: numele există deja";
                     continue;
