@@ -14,6 +14,8 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using PdfPageSize = UglyToad.PdfPig.Content.PageSize;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Fonts.TrueType;
+using UglyToad.PdfPig.Fonts.TrueType.Parser;
 using UglyToad.PdfPig.Writer;
 
 namespace DallaRex.Services.Tools;
@@ -74,18 +76,24 @@ public class DocumentConverterService : IDocumentConverterService
         File.WriteAllText(target, html.Append("</body>\n</html>\n").ToString());
     }
 
-    /// <summary>A4 pages in Helvetica 11pt, each paragraph word-wrapped to the margins, new pages as needed.</summary>
+    /// <summary>
+    /// A4 pages at 11pt, each paragraph word-wrapped to the margins, new pages as needed. The text
+    /// is written in the machine's TrueType font (see <see cref="FindTrueTypeFont"/>), which keeps
+    /// every letter it holds; Helvetica stays only where no such font is found.
+    /// </summary>
     private static void WritePdf(string text, string target)
     {
         const double fontSize = 11, leading = 15, margin = 50;
         var builder = new PdfDocumentBuilder();
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        byte[]? fontData = FindTrueTypeFont() is string fontFile ? File.ReadAllBytes(fontFile) : null;
+        var font = fontData == null ? builder.AddStandard14Font(Standard14Font.Helvetica) : builder.AddTrueTypeFont(fontData);
+        var glyphs = fontData == null ? null : TrueTypeFontParser.Parse(new TrueTypeDataBytes(fontData));
         var page = builder.AddPage(PdfPageSize.A4);
         double right = page.PageSize.Width - margin, y = page.PageSize.Height - margin;
 
         foreach (string paragraph in text.Split('\n'))
         {
-            string rest = ToStandardFontText(paragraph);
+            string rest = glyphs == null ? ToStandardFontText(paragraph) : ToTrueTypeText(paragraph, glyphs);
             do
             {
                 // One letter per character: take those ending inside the margin, then break at the last space.
@@ -109,6 +117,22 @@ public class DocumentConverterService : IDocumentConverterService
         }
         File.WriteAllBytes(target, builder.Build());
     }
+
+    /// <summary>Arial from the Windows fonts folder, elsewhere DejaVu Sans (Debian's fonts-dejavu-core); null when missing.</summary>
+    private static string? FindTrueTypeFont()
+    {
+        string file = OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "arial.ttf")
+            : "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        return File.Exists(file) ? file : null;
+    }
+
+    /// <summary>
+    /// Keeps each character the font can draw, since PdfPig refuses text with any other: a tab
+    /// becomes four spaces, other whitespace a space and anything else '?'.
+    /// </summary>
+    private static string ToTrueTypeText(string line, TrueTypeFont font) =>
+        string.Concat(line.Replace("\t", "    ").Select(c => font.TryGetBoundingBox(c, out _) ? c : char.IsWhiteSpace(c) ? ' ' : '?'));
 
     /// <summary>
     /// PdfPig's standard 14 fonts only encode printable ASCII: accented letters lose their marks

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using OpenMcdf;
@@ -49,7 +50,14 @@ internal static class DocumentTextReader
     {
         using var doc = WordprocessingDocument.Open(path, false);
         var body = doc.MainDocumentPart?.Document?.Body ?? throw new InvalidDataException("Documentul DOCX nu are conținut.");
-        return string.Join("\n", body.Descendants<Paragraph>().Select(p => p.InnerText));
+        // The text of each paragraph as InnerText gives it, with its tabs kept and its breaks as new lines.
+        return string.Join("\n", body.Descendants<Paragraph>().Select(p => string.Concat(p.Descendants().Select(e => e switch
+        {
+            TabChar => "\t",
+            Break or CarriageReturn => "\n",
+            OpenXmlLeafTextElement leaf => leaf.Text,
+            _ => ""
+        }))));
     }
 
     /// <summary>
@@ -114,10 +122,14 @@ internal static class DocumentTextReader
         }
     }
 
-    /// <summary>Plain text of an RTF document: control words dropped, \par/\line as new lines, \uN and \'hh decoded.</summary>
+    /// <summary>
+    /// Plain text of an RTF document: control words dropped, \par/\line as new lines, \uN decoded
+    /// and \'hh decoded in the \ansicpgN code page (Windows-1252 when the file names none).
+    /// </summary>
     private static string ReadRtf(string rtf)
     {
         var text = new StringBuilder();
+        Encoding ansi = Win1252;
         var outer = new Stack<bool>();
         bool skip = false;
         int uc = 1, fallbackToSkip = 0;
@@ -139,7 +151,7 @@ internal static class DocumentTextReader
             else if (i + 1 >= rtf.Length) break;
             else if (rtf[i + 1] == '\'' && i + 3 < rtf.Length)
             {
-                Emit(Win1252.GetString(new[] { Convert.ToByte(rtf.Substring(i + 2, 2), 16) })[0]);
+                Emit(ansi.GetString(new[] { Convert.ToByte(rtf.Substring(i + 2, 2), 16) })[0]);
                 i += 4;
             }
             else if (!char.IsLetter(rtf[i + 1]))
@@ -167,6 +179,9 @@ internal static class DocumentTextReader
                     case "par" or "line" or "row": Emit('\n'); break;
                     case "tab" or "cell": Emit('\t'); break;
                     case "uc": uc = param ?? 1; break;
+                    case "ansicpg" when param.HasValue:
+                        ansi = CodePagesEncodingProvider.Instance.GetEncoding(param.Value) ?? Win1252;
+                        break;
                     case "u" when param.HasValue:
                         Emit((char)(param.Value < 0 ? param.Value + 65536 : param.Value));
                         fallbackToSkip = uc; // the ANSI fallback that follows \uN

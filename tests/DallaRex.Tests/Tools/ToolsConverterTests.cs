@@ -21,8 +21,8 @@ namespace DallaRex.Tests.Tools;
 public class ToolsConverterTests
 {
     private const string Line1 = "Total: 42 lei";
-    private const string Line2 = "Ședință în martie";
-    private const string Line2Ascii = "Sedinta in martie"; // what the PDF standard font can hold
+    private const string Line2 = "Ședință în martie: ăîâșț";
+    private const string Line2Ascii = "Sedinta in martie: aiast"; // what the PDF input, in a standard font, can hold
 
     [Theory]
     [InlineData("PNG", MagickFormat.Png)]
@@ -66,8 +66,7 @@ public class ToolsConverterTests
         Assert.Equal("Finalizat", item.Status);
         string expectedName = "raport" + (inputExt == "." + target.ToLowerInvariant() ? " (1)." : ".") + target.ToLowerInvariant();
         Assert.Equal(Path.Combine(dir, expectedName), item.ResultPath);
-        bool ascii = inputExt == ".pdf" || target == "PDF";
-        Assert.Equal(new[] { Line1, ascii ? Line2Ascii : Line2 }, Lines(ReadOutput(item.ResultPath, target)));
+        Assert.Equal(new[] { Line1, inputExt == ".pdf" ? Line2Ascii : Line2 }, Lines(ReadOutput(item.ResultPath, target)));
     }
 
     [Fact]
@@ -83,6 +82,30 @@ public class ToolsConverterTests
         Assert.True(pdf.NumberOfPages > 1);
         Assert.Equal(words, pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
         Assert.All(pdf.GetPages().SelectMany(p => p.Letters), l => Assert.InRange(l.EndBaseLine.X, 0, 545));
+    }
+
+    [Fact]
+    public async Task DocxKeepsTabsAndLineBreaks()
+    {
+        string dir = TestPaths.NewTempDir(), source = Path.Combine(dir, "fisa.docx");
+        using (var doc = WordprocessingDocument.Create(source, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(
+                new Text("Nume"), new TabChar(), new Text("Prenume"), new Break(), new Text("Adresa"), new CarriageReturn(), new Text("Oraș")))));
+
+        var item = await new DocumentConverterService().ConvertSingleAsync(source, new DocumentConversionOptions { TargetFormat = "TXT" }, CancellationToken.None);
+
+        Assert.Equal("Nume\tPrenume\nAdresa\nOraș", File.ReadAllText(item.ResultPath).Replace(Environment.NewLine, "\n"));
+    }
+
+    [Fact]
+    public async Task RtfIsDecodedInItsCodePage()
+    {
+        string dir = TestPaths.NewTempDir(), source = Path.Combine(dir, "wordpad.rtf");
+        File.WriteAllText(source, @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\f0 \'baedin\'fe\'e3\par}");
+
+        var item = await new DocumentConverterService().ConvertSingleAsync(source, new DocumentConversionOptions { TargetFormat = "TXT" }, CancellationToken.None);
+
+        Assert.Equal("şedinţă", File.ReadAllText(item.ResultPath).Trim());
     }
 
     [Fact]
@@ -126,10 +149,10 @@ public class ToolsConverterTests
                 WriteWord97(path);
                 break;
             case ".rtf":
-                File.WriteAllText(path, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}{\*\generator Test;}\f0\fs24 Total: 42 lei\par \u536?edin\u539?\u259? \'een martie\par}");
+                File.WriteAllText(path, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}{\*\generator Test;}\f0\fs24 Total: 42 lei\par \u536?edin\u539?\u259? \'een martie: \u259?\'ee\'e2\u537?\u539?\par}");
                 break;
             case ".html":
-                File.WriteAllText(path, "<html><head><title>x</title><style>p{color:red}</style></head>\n<body><h1>Total:\n 42 lei</h1><p>&#536;edin&#539;&#259; &icirc;n martie</p></body></html>");
+                File.WriteAllText(path, "<html><head><title>x</title><style>p{color:red}</style></head>\n<body><h1>Total:\n 42 lei</h1><p>&#536;edin&#539;&#259; &icirc;n martie: &#259;&icirc;&acirc;&#537;&#539;</p></body></html>");
                 break;
             default:
                 File.WriteAllText(path, Line1 + "\r\n" + Line2 + "\r\n");
