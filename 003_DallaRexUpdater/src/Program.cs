@@ -195,7 +195,14 @@ namespace DallaRex.Updater
                         {
                             if (proc != null)
                             {
-                                proc.WaitForExit(90000); // Wait max 90s
+                                // Wait max 90s. An installer still running then is ended, so it
+                                // writes nothing while a fallback ZIP is extracted.
+                                if (!proc.WaitForExit(90000))
+                                {
+                                    Log("Inno Setup did not finish within 90 s, terminating it.");
+                                    proc.Kill(entireProcessTree: true);
+                                    proc.WaitForExit();
+                                }
                                 Log($"Inno Setup finished with exit code: {proc.ExitCode}");
                                 if (proc.ExitCode == 0)
                                 {
@@ -440,8 +447,9 @@ namespace DallaRex.Updater
         {
             if (string.IsNullOrWhiteSpace(currentVersion)) return false;
 
-            string curr = currentVersion.Trim().TrimStart('v', 'V');
-            string targ = targetVersion.Trim().TrimStart('v', 'V');
+            // Build metadata ("+commit") is left out of the comparison.
+            string curr = currentVersion.Trim().TrimStart('v', 'V').Split('+')[0];
+            string targ = targetVersion.Trim().TrimStart('v', 'V').Split('+')[0];
 
             if (curr.Equals(targ, StringComparison.OrdinalIgnoreCase))
                 return true;

@@ -37,7 +37,8 @@ public class UpdaterTests
         Directory.CreateDirectory(Path.Combine(_root, "tmp"));
         psi.Environment["TMPDIR"] = Path.Combine(_root, "tmp");
         using var p = Process.Start(psi)!;
-        Assert.True(p.WaitForExit(60000), "updater did not finish");
+        // The updater waits up to 90 s for an installer package.
+        Assert.True(p.WaitForExit(150000), "updater did not finish");
         return p.ExitCode;
     }
 
@@ -80,6 +81,25 @@ public class UpdaterTests
         Assert.Equal(1, code);
         Assert.Contains("Target version not met", Log);
         Assert.Contains("Version matches: False", Log);
+    }
+
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void InstallerRunningPastNinetySecondsIsEndedBeforeTheFallback()
+    {
+        string target = VersionOf(NewExe);
+        MakeZip($"DallaRex_v{target}_Portable.zip", ("DallaRex.exe", NewExe));
+        // An installer that never finishes by itself and leaves its process id beside it.
+        string installer = Path.Combine(_root, "pkg", "setup.exe");
+        File.WriteAllText(installer, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 600\n");
+        File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        int code = RunUpdater("--target-dir", Target, "--package", installer, "--target-version", target);
+
+        Assert.Equal(0, code);
+        int pid = int.Parse(File.ReadAllText(installer + ".pid"));
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
+        Assert.Contains("terminating it", Log);
+        Assert.Equal(target, VersionOf(Path.Combine(Target, "DallaRex.exe")));
     }
 
     [Fact]
