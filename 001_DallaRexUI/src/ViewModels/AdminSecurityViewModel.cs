@@ -328,7 +328,8 @@ public class AdminSecurityViewModel : ViewModelBase
         LoadNasConfig();
         TestNasConnectionCommand = new RelayCommand(async _ => await ExecuteTestNasConnectionAsync());
         SaveNasConfigCommand = new RelayCommand(_ => ExecuteSaveNasConfig());
-        ToggleNasPasswordVisibilityCommand = new RelayCommand(_ => NasIsPasswordVisible = !NasIsPasswordVisible);
+        // Only a FULL / MASTER licence may show the stored password; hiding it is always allowed.
+        ToggleNasPasswordVisibilityCommand = new RelayCommand(_ => NasIsPasswordVisible = !NasIsPasswordVisible && CanManageSystemRestrictions);
 
         // Subscribe to events
         _installerBlockerService.InstallerBlocked += OnInstallerBlocked;
@@ -398,6 +399,7 @@ public class AdminSecurityViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanManageInstallers));
         OnPropertyChanged(nameof(CanManageUsb));
         OnPropertyChanged(nameof(CanManageSystemRestrictions));
+        if (!CanManageSystemRestrictions) NasIsPasswordVisible = false;
         OnPropertyChanged(nameof(LicenseTierText));
         OnPropertyChanged(nameof(RegisteredTo));
         OnPropertyChanged(nameof(HardwareId));
@@ -943,6 +945,12 @@ public class AdminSecurityViewModel : ViewModelBase
 
     private void ExecuteSaveNasConfig()
     {
+        if (!IsLicensed || !CanManageSystemRestrictions)
+        {
+            MessageBox.Show("Doar un Master Administrator poate modifica contul de backup NAS!", "Permisiune Refuzată", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         try
         {
             int.TryParse(NasPort, out int port);
