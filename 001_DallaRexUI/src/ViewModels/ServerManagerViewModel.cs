@@ -519,8 +519,9 @@ public class ServerManagerViewModel : ViewModelBase
     {
         // Polls the servers one after another, so a slow or unreachable host delays every later
         // card. Cards with AutoRefreshMetrics off are skipped here but can still be refreshed with
-        // RefreshCardCommand.
-        foreach (var card in ServerCards)
+        // RefreshCardCommand. A copy of the list is walked, so a server added or deleted while a
+        // poll is awaited does not break the loop.
+        foreach (var card in ServerCards.ToList())
         {
             if (card.Info.AutoRefreshMetrics)
             {
@@ -656,11 +657,13 @@ public class ServerManagerViewModel : ViewModelBase
     {
         if (SelectedServerCard == null || SelectedLocalFile == null || SelectedLocalFile.IsDirectory) return;
         var localPath = SelectedLocalFile.FullPath;
+        // The name is kept too, because browsing during the transfer clears the selection.
+        var fileName = SelectedLocalFile.Name;
         // Captured before the await so the target folder stays the same even if the user browses
         // during the transfer.
         var remoteDir = RemoteCurrentPath;
 
-        SftpTransferStatus = $"Se încarcă {SelectedLocalFile.Name}...";
+        SftpTransferStatus = $"Se încarcă {fileName}...";
         SftpProgressValue = 10;
 
         try
@@ -673,7 +676,7 @@ public class ServerManagerViewModel : ViewModelBase
                 Application.Current?.Dispatcher.Invoke(() => SftpProgressValue = 50);
             });
             SftpProgressValue = 100;
-            SftpTransferStatus = $"Încărcat cu succes: {SelectedLocalFile.Name}";
+            SftpTransferStatus = $"Încărcat cu succes: {fileName}";
             // Reloads whatever folder is current when the upload finishes.
             await LoadRemoteSftpAsync(RemoteCurrentPath);
         }
@@ -694,10 +697,11 @@ public class ServerManagerViewModel : ViewModelBase
     {
         if (SelectedServerCard == null || SelectedRemoteFile == null || SelectedRemoteFile.IsDirectory) return;
         var remotePath = SelectedRemoteFile.FullPath;
+        var fileName = SelectedRemoteFile.Name;
         // Captured before the await, like the upload's target folder.
         var localDir = LocalCurrentPath;
 
-        SftpTransferStatus = $"Se descarcă {SelectedRemoteFile.Name}...";
+        SftpTransferStatus = $"Se descarcă {fileName}...";
         SftpProgressValue = 10;
 
         try
@@ -707,7 +711,7 @@ public class ServerManagerViewModel : ViewModelBase
                 Application.Current?.Dispatcher.Invoke(() => SftpProgressValue = 50);
             });
             SftpProgressValue = 100;
-            SftpTransferStatus = $"Descărcat cu succes: {SelectedRemoteFile.Name}";
+            SftpTransferStatus = $"Descărcat cu succes: {fileName}";
             LoadLocalDirectory(LocalCurrentPath);
         }
         catch (Exception ex)
