@@ -357,7 +357,7 @@ public class BackupViewModel : ViewModelBase
     public string Host { get => _host; set { if (SetField(ref _host, value)) OnPropertyChanged(nameof(FtpPathDisplay)); } }
     public string Port { get => _port; set { if (SetField(ref _port, value)) OnPropertyChanged(nameof(FtpPathDisplay)); } }
     public string Username { get => _username; set => SetField(ref _username, value); }
-    public string Password { get => _password; set => SetField(ref _password, value); }
+    public string Password { get => _password; set { if (SetField(ref _password, value)) OnPropertyChanged(nameof(PasswordDisplay)); } }
 
     public bool IsPasswordVisible
     {
@@ -368,6 +368,7 @@ public class BackupViewModel : ViewModelBase
             {
                 OnPropertyChanged(nameof(PasswordToggleIcon));
                 OnPropertyChanged(nameof(PasswordToggleTooltip));
+                OnPropertyChanged(nameof(PasswordDisplay));
             }
         }
     }

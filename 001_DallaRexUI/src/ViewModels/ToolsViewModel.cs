@@ -752,19 +752,23 @@ public class ToolsViewModel : ViewModelBase
     {
         try
         {
-            // The expected hash is read when the call starts. A later change to the input is
-            // applied by RecheckHashes, but only to items that have already finished.
-            var calculatedData = await _fileHashService.CalculateHashAsync(item.FilePath, ExpectedHashInput);
+            // The expected hash is read when the call starts. If the input changed meanwhile, the
+            // finished item is checked again against the current input.
+            var expected = ExpectedHashInput;
+            var calculatedData = await _fileHashService.CalculateHashAsync(item.FilePath, expected);
             item.Md5 = calculatedData.Md5;
             item.Sha1 = calculatedData.Sha1;
             item.Sha256 = calculatedData.Sha256;
             item.Sha512 = calculatedData.Sha512;
             item.MatchStatus = calculatedData.MatchStatus;
             item.MatchColor = calculatedData.MatchColor;
+            if (expected != ExpectedHashInput) RecheckHashes();
         }
-        catch
+        catch (Exception ex)
         {
             // Eroare la citirea/calculul hash-ului
+            item.MatchStatus = $"Eroare: {ex.Message}";
+            item.MatchColor = "#EF4444";
         }
         finally
         {
@@ -775,7 +779,8 @@ public class ToolsViewModel : ViewModelBase
     /// <summary>
     /// Compares the input against all four algorithms without regard to case. A value of any
     /// supported length can match, so there is no need to pick an algorithm. An empty input resets
-    /// every item to plain success, including items whose hash failed.
+    /// every hashed item to plain success. Items still being hashed or whose hash failed keep their
+    /// status.
     /// </summary>
     private void RecheckHashes()
     {
@@ -783,6 +788,7 @@ public class ToolsViewModel : ViewModelBase
         foreach (var item in HashList)
         {
             item.ExpectedHash = normExpected;
+            if (string.IsNullOrEmpty(item.Sha256)) continue;
             if (!string.IsNullOrEmpty(normExpected))
             {
                 if (string.Equals(item.Sha256, normExpected, StringComparison.OrdinalIgnoreCase) ||
