@@ -154,12 +154,16 @@ namespace DallaRex.UI.Views
                 // Passing null as the browser folder uses the installed WebView2 runtime. If the
                 // runtime is missing, this throws and the fallback overlay is shown. The autoplay
                 // argument lets the app's own button start playback, which the browser otherwise
-                // refuses without a click inside the page.
-                var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder,
-                    new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required"));
-                // The environment must exist before this call, because the user data folder cannot
-                // be changed once the control has created its browser.
-                await RadioWebView.EnsureCoreWebView2Async(environment);
+                // refuses without a click inside the page. A retry after a later step failed keeps
+                // the browser already created, which cannot take another environment.
+                if (RadioWebView.CoreWebView2 == null)
+                {
+                    var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder,
+                        new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required"));
+                    // The environment must exist before this call, because the user data folder
+                    // cannot be changed once the control has created its browser.
+                    await RadioWebView.EnsureCoreWebView2Async(environment);
+                }
 
                 // CoreWebView2 is checked again rather than assumed. If it is still null, neither
                 // the overlay state nor _isInitialized changes.
@@ -192,6 +196,7 @@ namespace DallaRex.UI.Views
                     };
 
                     // Adăugam handler pentru NavigationCompleted ca sa aplicam garantat scriptul pe player-ul integrat
+                    RadioWebView.NavigationCompleted -= RadioWebView_NavigationCompleted;
                     RadioWebView.NavigationCompleted += RadioWebView_NavigationCompleted;
 
                     // Navigate to the embed player URL, preferring the one from the view model
@@ -965,7 +970,7 @@ namespace DallaRex.UI.Views
                     }
                 }
 
-                injectProfessionalPlayer();
+                try { injectProfessionalPlayer(); } catch(e) {}
                 document.addEventListener('DOMContentLoaded', injectProfessionalPlayer);
                 window.addEventListener('load', injectProfessionalPlayer);
 
