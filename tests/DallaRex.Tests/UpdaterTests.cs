@@ -29,7 +29,7 @@ public class UpdaterTests
 
     private int RunUpdater(params string[] args)
     {
-        string dll = Path.Combine(TestPaths.RepoRoot, "003_DallaRexUpdater", "bin", TestPaths.Configuration, "net10.0", "DallaRexUpdater.dll");
+        string dll = Path.Combine(TestPaths.RepoRoot, "DallaRex.Updater", "bin", TestPaths.Configuration, "net10.0", "DallaRexUpdater.dll");
         Assert.True(File.Exists(dll), "updater not built: " + dll);
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false };
         psi.ArgumentList.Add(dll);
