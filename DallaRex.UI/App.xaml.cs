@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using DallaRex.Services.Logging;
-using DallaRex.UI.Views;
 
 namespace DallaRex.UI;
 
@@ -18,7 +17,7 @@ public partial class App : Application
     private static System.Threading.EventWaitHandle? _showInstanceEvent;
     private static System.Threading.EventWaitHandle? _shutdownInstanceEvent;
     private const string MutexName = "Global\\DallaRex_SingleInstance_Mutex_2026";
-    private const string EventName = "Global\\DallaRex_ShowMainWindow_Event_2026";
+    private const string ShowEventName = "Global\\DallaRex_ShowMainWindow_Event_2026";
     private const string ShutdownEventName = "Global\\DallaRex_Shutdown_Event_2026";
 
     /// <summary>
@@ -68,7 +67,7 @@ public partial class App : Application
         {
             try
             {
-                using var existingShowEvent = System.Threading.EventWaitHandle.OpenExisting(EventName);
+                using var existingShowEvent = System.Threading.EventWaitHandle.OpenExisting(ShowEventName);
                 existingShowEvent.Set(); // Send signal to the existing instance to display its main window
             }
             catch { }
@@ -80,7 +79,7 @@ public partial class App : Application
         try
         {
             // AutoReset, so each Set wakes the wait thread exactly once.
-            _showInstanceEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, EventName);
+            _showInstanceEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowEventName);
             // The shutdown event's ACL lists only Administrators and LocalSystem, so only those
             // principals can open and signal it.
             var shutdownSecurity = new System.Security.AccessControl.EventWaitHandleSecurity();
@@ -166,9 +165,9 @@ public partial class App : Application
 
             // FileNotFoundException from these two font code paths is only logged and shows no
             // dialog.
-            if (args.Exception is System.IO.FileNotFoundException && args.Exception.StackTrace?.Contains("TextInterface") == true)
+            if (args.Exception is FileNotFoundException && args.Exception.StackTrace?.Contains("TextInterface") == true)
                 return;
-            if (args.Exception is System.IO.FileNotFoundException && args.Exception.StackTrace?.Contains("GlyphTypeface") == true)
+            if (args.Exception is FileNotFoundException && args.Exception.StackTrace?.Contains("GlyphTypeface") == true)
                 return;
 
             // MessageBox pumps messages, so a new exception could arrive while it is open; this

@@ -6,12 +6,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using DallaRex.Core.Models;
 using DallaRex.UI.ViewModels;
-using DallaRex.UI.Views;
 
 namespace DallaRex.UI;
 
@@ -173,9 +171,9 @@ public partial class MainWindow : Window
                 ChangeWindowMessageFilter(WM_COPYGLOBALDATA, MSGFLT_ADD);
 
                 var cfs = new CHANGEFILTERSTRUCT { cbSize = (uint)Marshal.SizeOf(typeof(CHANGEFILTERSTRUCT)) };
-                ChangeWindowMessageFilterEx(hwnd, WM_DROPFILES, MSGFLT_ADD, ref cfs);
-                ChangeWindowMessageFilterEx(hwnd, WM_COPYDATA, MSGFLT_ADD, ref cfs);
-                ChangeWindowMessageFilterEx(hwnd, WM_COPYGLOBALDATA, MSGFLT_ADD, ref cfs);
+                ChangeWindowMessageFilterEx(hwnd, WM_DROPFILES, MSGFLT_ALLOW, ref cfs);
+                ChangeWindowMessageFilterEx(hwnd, WM_COPYDATA, MSGFLT_ALLOW, ref cfs);
+                ChangeWindowMessageFilterEx(hwnd, WM_COPYGLOBALDATA, MSGFLT_ALLOW, ref cfs);
             }
             catch { }
 
@@ -213,7 +211,7 @@ public partial class MainWindow : Window
             uint count = DragQueryFile(hDrop, 0xFFFFFFFF, null, 0);
             if (count == 0) return;
 
-            var paths = new System.Collections.Generic.List<string>();
+            var paths = new List<string>();
             for (uint i = 0; i < count; i++)
             {
                 // Each path is read into a 1024-character buffer. A longer path comes back cut off
@@ -268,7 +266,7 @@ public partial class MainWindow : Window
                             ClientToScreen(wih.Handle, ref screenPt);
                             // The peer under the drop point, or null if none is found or the
                             // lookup throws. Null is passed on unchanged.
-                            targetPeer = ChatViewControl.FindPeerAtScreenPoint(new Point((double)screenPt.X, (double)screenPt.Y));
+                            targetPeer = ChatViewControl.FindPeerAtScreenPoint(new Point(screenPt.X, screenPt.Y));
                         }
                         catch { }
                     }

@@ -22,8 +22,8 @@ namespace DallaRex.UI.Views
         public RadioView()
         {
             InitializeComponent();
-            this.Loaded += RadioView_Loaded;
-            this.DataContextChanged += RadioView_DataContextChanged;
+            Loaded += RadioView_Loaded;
+            DataContextChanged += RadioView_DataContextChanged;
         }
 
         /// <summary>
@@ -178,12 +178,11 @@ namespace DallaRex.UI.Views
                     RadioWebView.CoreWebView2.Settings.AreDevToolsEnabled = false;
 
                     // Injectăm scriptul de stilizare și timer live înainte de navigare
-                    string jsInjector = GetProfessionalRadioScript();
                     // Registered before Navigate so the script runs at document creation on every
                     // later page too, including reloads and view-model navigations. The script
                     // reuses elements by id, so running it again does not duplicate the injected
                     // UI.
-                    await RadioWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(jsInjector);
+                    await RadioWebView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(GetProfessionalRadioScript());
 
                     // Each new document starts as not playing, then reports every audio element's
                     // playing and pause events, so IsPlaying follows the page whoever starts or
@@ -203,7 +202,7 @@ namespace DallaRex.UI.Views
                     string initialUrl = "https://radio-host.example/public/embed.php";
                     // DataContext may still be null or another type at Loaded time. In that case
                     // the built-in URL above is used.
-                    var vm = this.DataContext as ViewModels.RadioViewModel;
+                    var vm = DataContext as ViewModels.RadioViewModel;
                     if (vm != null && !string.IsNullOrWhiteSpace(vm.EmbedUrl))
                     {
                         initialUrl = vm.EmbedUrl;
@@ -214,7 +213,7 @@ namespace DallaRex.UI.Views
                     RadioWebView.CoreWebView2.Navigate(initialUrl);
 
                     // The overlay is hidden only once the browser exists and navigation has begun.
-                    this.FallbackOverlay.Visibility = Visibility.Collapsed;
+                    FallbackOverlay.Visibility = Visibility.Collapsed;
                     _isInitialized = true;
                 }
             }
@@ -222,7 +221,7 @@ namespace DallaRex.UI.Views
             {
                 // Any setup failure, such as a missing runtime or an unwritable folder, shows the
                 // fallback. _isInitialized stays false so the next Loaded retries.
-                this.FallbackOverlay.Visibility = Visibility.Visible;
+                FallbackOverlay.Visibility = Visibility.Visible;
             }
         }
 
