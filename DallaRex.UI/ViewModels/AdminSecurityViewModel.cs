@@ -32,7 +32,7 @@ public class AdminSecurityViewModel : ViewModelBase
     private bool _isUsbStorageBlocked;
     private bool _isTaskManagerBlocked;
     private bool _isControlPanelBlocked;
-    private bool _isWebFilterBlocked;
+    private bool _isWebFilterEnabled;
     private bool _isNetworkIsolated;
     private string _usbStatusMessage = string.Empty;
     private int _blockedCount;
@@ -109,10 +109,10 @@ public class AdminSecurityViewModel : ViewModelBase
         set => SetField(ref _isControlPanelBlocked, value);
     }
 
-    public bool IsWebFilterBlocked
+    public bool IsWebFilterEnabled
     {
-        get => _isWebFilterBlocked;
-        set => SetField(ref _isWebFilterBlocked, value);
+        get => _isWebFilterEnabled;
+        set => SetField(ref _isWebFilterEnabled, value);
     }
 
     public bool IsNetworkIsolated
@@ -336,7 +336,7 @@ public class AdminSecurityViewModel : ViewModelBase
         _installerBlockerService.StateChanged += (_, state) => IsInstallerBlockingEnabled = state;
 
         _webFilterService.DomainBlocked += OnDomainBlocked;
-        _webFilterService.StateChanged += (_, state) => IsWebFilterBlocked = state;
+        _webFilterService.StateChanged += (_, state) => IsWebFilterEnabled = state;
         _webFilterService.RulesUpdated += (_, _) => Application.Current?.Dispatcher?.Invoke(RefreshState);
 
         _licenseService.LicenseStatusChanged += (_, isNowActive) =>
@@ -417,7 +417,7 @@ public class AdminSecurityViewModel : ViewModelBase
 
         IsTaskManagerBlocked = _systemRestrictionService.QueryTaskManagerStatus();
         IsControlPanelBlocked = _systemRestrictionService.QueryControlPanelStatus();
-        IsWebFilterBlocked = _webFilterService.IsEnabled;
+        IsWebFilterEnabled = _webFilterService.IsEnabled;
         IsNetworkIsolated = _networkIsolationService?.IsIsolated ?? false;
 
         SyncBlockedEvents();
@@ -632,15 +632,15 @@ public class AdminSecurityViewModel : ViewModelBase
             return;
         }
 
-        if (IsWebFilterBlocked)
+        if (IsWebFilterEnabled)
         {
             _webFilterService.DisableFilter();
-            IsWebFilterBlocked = false;
+            IsWebFilterEnabled = false;
         }
         else
         {
             _webFilterService.EnableFilter();
-            IsWebFilterBlocked = true;
+            IsWebFilterEnabled = true;
         }
     }
 
@@ -799,7 +799,7 @@ public class AdminSecurityViewModel : ViewModelBase
         try
         {
             var shares = await _networkShareAuditService.GetActiveSharesAsync();
-            System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
+            Application.Current?.Dispatcher?.Invoke(() =>
             {
                 NetworkShares.Clear();
                 foreach (var share in shares)

@@ -1,9 +1,5 @@
-using System.Text.Json;
-using System.Windows;
 using DallaRex.UI.Common;
-using DallaRex.Core.Models;
 using DallaRex.Services.Backup;
-using Microsoft.Win32;
 
 namespace DallaRex.UI.ViewModels;
 

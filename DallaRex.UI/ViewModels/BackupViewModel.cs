@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -12,7 +11,6 @@ using DallaRex.UI.Common;
 using DallaRex.Services.Backup;
 using DallaRex.Services.Logging;
 using DallaRex.Services.Security;
-using DallaRex.Core.Models;
 
 namespace DallaRex.UI.ViewModels;
 
@@ -87,7 +85,7 @@ public class BackupViewModel : ViewModelBase
         _syncService = new FtpBackupSyncService(logger);
 
         // Subscribe to sync service events to update the UI
-        _syncService.StatusChanged += (msg, type) => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        _syncService.StatusChanged += (msg, type) => Application.Current?.Dispatcher.Invoke(() =>
         {
             StatusText = msg;
             StatusType = type;
@@ -95,11 +93,11 @@ public class BackupViewModel : ViewModelBase
             CommandManager.InvalidateRequerySuggested();
         });
 
-        _syncService.ProgressChanged += (fileName, cur, tot) => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        _syncService.ProgressChanged += (fileName, current, total) => Application.Current?.Dispatcher.Invoke(() =>
         {
             // A zero total or an empty name resets the bar. This covers empty files and the end of
             // a transfer, and avoids dividing by zero.
-            if (string.IsNullOrEmpty(fileName) || tot == 0)
+            if (string.IsNullOrEmpty(fileName) || total == 0)
             {
                 TransferText = "Niciun transfer activ";
                 TransferProgress = 0;
@@ -109,24 +107,24 @@ public class BackupViewModel : ViewModelBase
                 // The percentage is clamped to 0–100 in case current overshoots total. For
                 // example, 512 KB of 2 MB shows 25%. The text uses the unclamped value, truncated
                 // to an int.
-                double pct = tot > 0 ? ((double)cur / tot * 100.0) : 0;
-                TransferProgress = Math.Min(100, Math.Max(0, pct));
-                TransferText = $"Transfer: {Path.GetFileName(fileName)} ({FtpBackupSyncService.FormatSize(cur)} / {FtpBackupSyncService.FormatSize(tot)}) - {(int)pct}%";
+                double percent = total > 0 ? ((double)current / total * 100.0) : 0;
+                TransferProgress = Math.Min(100, Math.Max(0, percent));
+                TransferText = $"Transfer: {Path.GetFileName(fileName)} ({FtpBackupSyncService.FormatSize(current)} / {FtpBackupSyncService.FormatSize(total)}) - {(int)percent}%";
             }
         });
 
-        _syncService.StatsChanged += () => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        _syncService.StatsChanged += () => Application.Current?.Dispatcher.Invoke(() =>
         {
             SyncedFilesText = $"Fișiere sincronizate: {_syncService.SyncedFilesCount}";
             LastSyncText = $"Ultima sincronizare: {_syncService.LastSyncTime}";
         });
 
-        _syncService.LogAdded += (entry) => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        _syncService.LogAdded += (entry) => Application.Current?.Dispatcher.Invoke(() =>
         {
             AppendLogText(entry.ToString());
         });
 
-        _syncService.SyncCompleted += (count, bytes) => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        _syncService.SyncCompleted += (count, bytes) => Application.Current?.Dispatcher.Invoke(() =>
         {
             string msg = $"Sincronizarea s-a încheiat cu succes ({count} fișiere procesate).";
             SyncCompletedNotification?.Invoke(count, msg);
@@ -138,7 +136,7 @@ public class BackupViewModel : ViewModelBase
         {
             // Lock and license state feed these computed properties, so they are raised again when
             // the license changes.
-            _licenseService.LicenseStatusChanged += (_, _) => System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            _licenseService.LicenseStatusChanged += (_, _) => Application.Current?.Dispatcher.Invoke(() =>
             {
                 OnPropertyChanged(nameof(CanEditFtpCredentials));
                 OnPropertyChanged(nameof(IsPasswordMasked));
@@ -388,7 +386,7 @@ public class BackupViewModel : ViewModelBase
 
     public void ApplyCloudNasConfig(BackupConfig newCfg)
     {
-        System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        Application.Current?.Dispatcher.Invoke(() =>
         {
             // Aplicam configul direct in obiectul live de backup si o incarcam in UI binds
             _syncService.ReloadConfig();
@@ -437,7 +435,7 @@ public class BackupViewModel : ViewModelBase
 
 
     /// <summary>
-    /// Astfel cum cere cerința: user-ul NU vede nici IP, nici user, nici parola
+    /// User-ul NU vede nici IP, nici user, nici parola
     /// când acestea provin din datele central administratorului.
     /// </summary>
     public bool IsPasswordMasked => IsAdminLocked && _licenseService?.IsPremiumActive != true;
@@ -697,8 +695,8 @@ public class BackupViewModel : ViewModelBase
 
         if (item.IsDirectory)
         {
-            // A double-click on a folder opens it. On a file it downloads the item it was handed,
-            // made the selection first, since the download works on SelectedCloudItem.
+            // A double-click on a folder opens it. A file is made the selection first and then
+            // downloaded, since the download works on SelectedCloudItem.
             string subPath = FtpBackupSyncService.CombinePaths(CurrentCloudPath, item.Name);
             await RefreshCloudDirectoryAsync(subPath);
         }
@@ -721,7 +719,7 @@ public class BackupViewModel : ViewModelBase
         // The selection is captured once so it stays the same if the user changes the selection
         // while the await is pending.
         var item = SelectedCloudItem;
-        string targetFolder;
+        string targetPath;
 
         // Determine target directory for download
         if (item.IsDirectory)
@@ -736,7 +734,7 @@ public class BackupViewModel : ViewModelBase
                     ShowInvalidItemNameMessage(item.Name);
                     return;
                 }
-                targetFolder = combinedDir;
+                targetPath = combinedDir;
             }
             else
             {
@@ -750,19 +748,19 @@ public class BackupViewModel : ViewModelBase
                     ShowInvalidItemNameMessage(item.Name);
                     return;
                 }
-                targetFolder = combinedDir;
+                targetPath = combinedDir;
             }
 
             IsCloudDownloading = true;
             CloudDownloadPercent = 0;
-            CloudDownloadStatus = $"Descărcare folder '{item.Name}' către {targetFolder}...";
+            CloudDownloadStatus = $"Descărcare folder '{item.Name}' către {targetPath}...";
 
             // The progress callback runs on the thread that created it, and the dispatcher Invoke
             // is kept as well. current/total is per reported file, so the bar tracks the current
             // file, not the whole folder.
             var progress = new Progress<(string fileName, long current, long total)>(p =>
             {
-                System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                Application.Current?.Dispatcher.Invoke(() =>
                 {
                     CloudDownloadCurrentFile = p.fileName;
                     // The bar only moves when the total size is known. A zero total keeps the last
@@ -777,12 +775,12 @@ public class BackupViewModel : ViewModelBase
 
             try
             {
-                var (filesCount, totalBytes) = await _syncService.DownloadRemoteFolderRecursiveAsync(item.FullPath, targetFolder, progress);
+                var (filesCount, totalBytes) = await _syncService.DownloadRemoteFolderRecursiveAsync(item.FullPath, targetPath, progress);
                 CloudDownloadPercent = 100;
-                CloudDownloadStatus = $"✅ Folder descărcat cu succes! {filesCount} fișiere ({FtpBackupSyncService.FormatSize(totalBytes)}) salvate în: {targetFolder}";
+                CloudDownloadStatus = $"✅ Folder descărcat cu succes! {filesCount} fișiere ({FtpBackupSyncService.FormatSize(totalBytes)}) salvate în: {targetPath}";
                 
                 var result = MessageBox.Show(
-                    $"Folderul '{item.Name}' a fost descărcat cu succes în:\n{targetFolder}\n\n" +
+                    $"Folderul '{item.Name}' a fost descărcat cu succes în:\n{targetPath}\n\n" +
                     $"Au fost preluate {filesCount} fișiere ({FtpBackupSyncService.FormatSize(totalBytes)}).\n\nDoriți să deschideți folderul descărcat?",
                     "Descărcare Finalizată cu Succes",
                     MessageBoxButton.YesNo,
@@ -790,7 +788,7 @@ public class BackupViewModel : ViewModelBase
 
                 if (result == MessageBoxResult.Yes)
                 {
-                    try { Process.Start(new ProcessStartInfo { FileName = targetFolder, UseShellExecute = true }); } catch { }
+                    try { Process.Start(new ProcessStartInfo { FileName = targetPath, UseShellExecute = true }); } catch { }
                 }
             }
             catch (Exception ex)
@@ -819,8 +817,7 @@ public class BackupViewModel : ViewModelBase
                     ShowInvalidItemNameMessage(item.Name);
                     return;
                 }
-                // In this branch targetFolder holds the full destination file path, not a folder.
-                targetFolder = combinedFile;
+                targetPath = combinedFile;
             }
             else
             {
@@ -850,16 +847,16 @@ public class BackupViewModel : ViewModelBase
                 if (dlg.ShowDialog() != true || string.IsNullOrWhiteSpace(dlg.FileName))
                     return;
 
-                targetFolder = dlg.FileName;
+                targetPath = dlg.FileName;
             }
 
             IsCloudDownloading = true;
             CloudDownloadPercent = 0;
-            CloudDownloadStatus = $"Descărcare fișier '{item.Name}' către {targetFolder}...";
+            CloudDownloadStatus = $"Descărcare fișier '{item.Name}' către {targetPath}...";
 
             var progress = new Progress<(long current, long total)>(p =>
             {
-                System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                Application.Current?.Dispatcher.Invoke(() =>
                 {
                     CloudDownloadCurrentFile = item.Name;
                     if (p.total > 0)
@@ -872,14 +869,14 @@ public class BackupViewModel : ViewModelBase
 
             try
             {
-                bool success = await _syncService.DownloadRemoteFileAsync(item.FullPath, targetFolder, progress);
+                bool success = await _syncService.DownloadRemoteFileAsync(item.FullPath, targetPath, progress);
                 if (success)
                 {
                     CloudDownloadPercent = 100;
-                    CloudDownloadStatus = $"✅ Fișier descărcat cu succes în: {targetFolder}";
+                    CloudDownloadStatus = $"✅ Fișier descărcat cu succes în: {targetPath}";
 
                     var result = MessageBox.Show(
-                        $"Fișierul '{item.Name}' a fost descărcat cu succes în:\n{targetFolder}\n\nDoriți să deschideți folderul unde a fost salvat?",
+                        $"Fișierul '{item.Name}' a fost descărcat cu succes în:\n{targetPath}\n\nDoriți să deschideți folderul unde a fost salvat?",
                         "Descărcare Reușită",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Information);
@@ -890,7 +887,7 @@ public class BackupViewModel : ViewModelBase
                         {
                             // The folder containing the saved file is opened. If the path has no
                             // directory part, the path itself is used.
-                            string directoryOfFile = Path.GetDirectoryName(targetFolder) ?? targetFolder;
+                            string directoryOfFile = Path.GetDirectoryName(targetPath) ?? targetPath;
                             Process.Start(new ProcessStartInfo { FileName = directoryOfFile, UseShellExecute = true });
                         }
                         catch { }
@@ -961,7 +958,7 @@ public class BackupViewModel : ViewModelBase
 
         var progress = new Progress<(string fileName, long current, long total)>(p =>
         {
-            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            Application.Current?.Dispatcher.Invoke(() =>
             {
                 CloudDownloadCurrentFile = p.fileName;
                 if (p.total > 0)
@@ -1044,7 +1041,7 @@ public class BackupViewModel : ViewModelBase
                     {
                         // Trailing separators are stripped first so "D:\Docs\" yields "Docs". A
                         // drive root such as "D:\" yields an empty name and is skipped.
-                        string folderName = System.IO.Path.GetFileName(path.TrimEnd('\\', '/'));
+                        string folderName = Path.GetFileName(path.TrimEnd('\\', '/'));
                         if (!string.IsNullOrWhiteSpace(folderName))
                             item.Name = folderName;
                     }
@@ -1146,15 +1143,15 @@ public class BackupViewModel : ViewModelBase
         // ── Încercarea 2: WPF fără InitialDirectory ───────────────
         try
         {
-            var dlg2 = new Microsoft.Win32.OpenFolderDialog
+            var dlg = new Microsoft.Win32.OpenFolderDialog
             {
                 Title = title,
                 Multiselect = false
             };
 
-            var result2 = dlg2.ShowDialog();
-            if (result2 == true && !string.IsNullOrWhiteSpace(dlg2.FolderName))
-                return dlg2.FolderName;
+            var result = dlg.ShowDialog();
+            if (result == true && !string.IsNullOrWhiteSpace(dlg.FolderName))
+                return dlg.FolderName;
             return null;
         }
         catch (Exception ex)
@@ -1261,7 +1258,7 @@ public class BackupViewModel : ViewModelBase
         // never saved, and a 15-second timeout is set for the test.
         if (!int.TryParse(Port, out int portVal) || portVal <= 0) portVal = 21;
 
-        var dummyConfig = new BackupConfig
+        var testConfig = new BackupConfig
         {
             Host = Host.Trim(),
             Port = portVal,
@@ -1275,7 +1272,7 @@ public class BackupViewModel : ViewModelBase
 
         // IsFtpTesting is reset only after the await returns. If TestConnectionAsync throws, the
         // Test button stays disabled.
-        var (success, msg) = await _syncService.TestConnectionAsync(dummyConfig);
+        var (success, msg) = await _syncService.TestConnectionAsync(testConfig);
         IsFtpSuccess = success;
         FtpTestMessage = msg;
         IsFtpTesting = false;

@@ -1,7 +1,7 @@
 namespace DallaRex.UI.ViewModels;
 
 /// <summary>
-/// ViewModel pentru un item de remote FTP/WebDAV.
+/// ViewModel pentru un item de remote FTP.
 /// </summary>
 public class FtpRemoteItemViewModel : Common.ViewModelBase {
     /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace DallaRex.UI.ViewModels;
 
-/// <summary>EventArgs für die Message-Benachrichtigung</summary>
+/// <summary>Event data for a private chat message notification.</summary>
 public class PrivateMessageNotificationEventArgs : EventArgs
 {
     /// <summary>

@@ -565,8 +565,7 @@ public class ServerManagerViewModel : ViewModelBase
 
         try
         {
-            // The third argument, 20, is passed to the service. Its meaning is defined there.
-            var result = await _sshService.ExecuteCommandAsync(SelectedServerCard.Info, cmd, 20);
+            var result = await _sshService.ExecuteCommandAsync(SelectedServerCard.Info, cmd, timeoutSeconds: 20);
             AppendTerminalText($"{result}\n");
         }
         catch (Exception ex)

@@ -268,7 +268,7 @@ public class ToolsViewModel : ViewModelBase
         // gives 37.5.
         _imageConverterService.ProgressChanged += (processed, total, currentFile) =>
         {
-            System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
+            Application.Current?.Dispatcher?.Invoke(() =>
             {
                 ConversionProgress = total > 0 ? (processed * 100.0 / total) : 0;
                 ConversionStatusText = $"Conversie Imagine ({processed}/{total}): {currentFile}...";
@@ -280,7 +280,7 @@ public class ToolsViewModel : ViewModelBase
         // each item in turn.
         _documentConverterService.ProgressChanged += (processed, total, currentFile) =>
         {
-            System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
+            Application.Current?.Dispatcher?.Invoke(() =>
             {
                 ConversionProgress = total > 0 ? (processed * 100.0 / total) : 0;
                 ConversionStatusText = $"Conversie Document ({processed}/{total}): {currentFile}...";
@@ -410,9 +410,9 @@ public class ToolsViewModel : ViewModelBase
 
         CopyHashCommand = new RelayCommand(p =>
         {
-            if (p is string valStr && !string.IsNullOrWhiteSpace(valStr))
+            if (p is string hash && !string.IsNullOrWhiteSpace(hash))
             {
-                try { Clipboard.SetText(valStr); } catch { }
+                try { Clipboard.SetText(hash); } catch { }
             }
         });
 
@@ -640,7 +640,7 @@ public class ToolsViewModel : ViewModelBase
                 // The total here is never zero, because the queue was non-empty at entry. If every
                 // item was already finished, though, the loop does not run. The status then
                 // reports success for 0 files.
-                ConversionProgress = (processed * 100.0 / total);
+                ConversionProgress = processed * 100.0 / total;
 
                 if (resultItem.IsSuccess)
                 {
@@ -920,9 +920,9 @@ public class ToolsViewModel : ViewModelBase
         try
         {
             // If the read fails, the previously shown values, or "-", stay in place.
-            var (dns1, dns2, isDhcp) = await _dnsManagerService.GetCurrentDnsAsync();
-            CurrentPrimaryDns = dns1;
-            CurrentSecondaryDns = dns2;
+            var (primary, secondary, isDhcp) = await _dnsManagerService.GetCurrentDnsAsync();
+            CurrentPrimaryDns = primary;
+            CurrentSecondaryDns = secondary;
             CurrentDnsMode = isDhcp ? "DHCP Automat" : "Manual / Static";
         }
         catch

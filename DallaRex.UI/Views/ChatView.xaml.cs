@@ -44,7 +44,7 @@ namespace DallaRex.UI.Views
             Point pt = e.GetPosition(this);
             // DragLeave also fires when the pointer moves between child elements; the overlay is
             // hidden only when the point lies outside this control.
-            if (pt.X < 0 || pt.Y < 0 || pt.X >= this.ActualWidth || pt.Y >= this.ActualHeight)
+            if (pt.X < 0 || pt.Y < 0 || pt.X >= ActualWidth || pt.Y >= ActualHeight)
             {
                 HideDragDropOverlay();
             }
@@ -66,7 +66,7 @@ namespace DallaRex.UI.Views
                     // A dropped folder fails this check, so nothing is attached.
                     if (System.IO.File.Exists(firstFile))
                     {
-                        if (this.DataContext is ChatViewModel vm)
+                        if (DataContext is ChatViewModel vm)
                         {
                             // Find which peer was dropped on
                             ChatPeer? dropTarget = FindPeerUnderPoint(e.GetPosition(PeersListBox));
@@ -92,7 +92,7 @@ namespace DallaRex.UI.Views
                 DragDropOverlay.Visibility = Visibility.Visible;
 
                 // Inspect which pc is hovered or active
-                if (this.DataContext is ChatViewModel vm && DragTargetInfoText != null)
+                if (DataContext is ChatViewModel vm && DragTargetInfoText != null)
                 {
                     ChatPeer? hovered = FindPeerUnderPoint(e.GetPosition(PeersListBox));
                     if (hovered != null)

@@ -92,7 +92,7 @@ namespace DallaRex.UI.Views
             }
         }
 
-        private void QuickCmd_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void QuickCmd_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.Tag is string cmd)
             {
