@@ -52,8 +52,8 @@ public class NetworkShareAuditService : INetworkShareAuditService
     {
         var shares = new List<NetworkShareItem>();
         var lines = output.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-        int dashes = lines.FindIndex(l => l.StartsWith("----"));
-        foreach (var line in lines.Skip(dashes + 1))
+        int dashLine = lines.FindIndex(l => l.StartsWith("----"));
+        foreach (var line in lines.Skip(dashLine + 1))
         {
             var parts = Regex.Split(line.Trim(), @"\s{2,}");
             if (parts[0].Length == 0 || (parts.Length == 1 && parts[0].Contains(' '))) continue;

@@ -46,14 +46,14 @@ public class DnsManagerService : IDnsManagerService
         var nic = ActiveInterface();
         var ipv4 = nic?.GetIPProperties().GetIPv4Properties();
         if (ipv4 == null) return false;
-        string name = "name=" + ipv4.Index; // netsh accepts the interface index as its name
+        string interfaceArg = "name=" + ipv4.Index; // netsh accepts the interface index as its name
 
         if (string.IsNullOrWhiteSpace(profile.PrimaryDns))
-            return await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 set dnsservers {name} source=dhcp");
+            return await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 set dnsservers {interfaceArg} source=dhcp");
 
-        bool ok = await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 set dnsservers {name} static {profile.PrimaryDns} primary validate=no");
+        bool ok = await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 set dnsservers {interfaceArg} static {profile.PrimaryDns} primary validate=no");
         if (ok && !string.IsNullOrWhiteSpace(profile.SecondaryDns))
-            ok = await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 add dnsservers {name} {profile.SecondaryDns} index=2 validate=no");
+            ok = await CommandRunner.SucceedsAsync("netsh", $"interface ipv4 add dnsservers {interfaceArg} {profile.SecondaryDns} index=2 validate=no");
         return ok;
     }
 
