@@ -113,8 +113,7 @@ namespace DallaRex.Updater
                 {
                     var caller = Process.GetProcessById(pidToWait);
                     Log($"Waiting for process PID {pidToWait} ({caller.ProcessName}) to exit...");
-                    bool exited = caller.WaitForExit(8000);
-                    if (!exited)
+                    if (!caller.WaitForExit(8000))
                     {
                         Log($"Process {pidToWait} did not exit within 8s. Terminating caller...");
                         caller.Kill(entireProcessTree: true);
@@ -235,7 +234,7 @@ namespace DallaRex.Updater
                 Log($"Target version not met ({currentVersion} vs {targetVersion}). Checking local fallback ZIP...");
                 
                 // Search for fallback package
-                string programDataDir = Path.GetDirectoryName(_logFile) ?? Path.GetTempPath();
+                string updateDir = Path.GetDirectoryName(_logFile) ?? Path.GetTempPath();
                 string[] fallbackCandidates = new[]
                 {
                     "DallaRex_v" + targetVersion + "_Portable.zip",
@@ -247,7 +246,7 @@ namespace DallaRex.Updater
                 string foundZip = string.Empty;
                 foreach (var candidate in fallbackCandidates)
                 {
-                    string path = Path.Combine(programDataDir, candidate);
+                    string path = Path.Combine(updateDir, candidate);
                     if (File.Exists(path))
                     {
                         foundZip = path;
@@ -257,10 +256,10 @@ namespace DallaRex.Updater
                     // Also check in directory of the passed packagePath
                     if (!string.IsNullOrEmpty(packagePath))
                     {
-                        string parentPath = Path.Combine(Path.GetDirectoryName(packagePath) ?? "", candidate);
-                        if (File.Exists(parentPath))
+                        string besidePackagePath = Path.Combine(Path.GetDirectoryName(packagePath) ?? "", candidate);
+                        if (File.Exists(besidePackagePath))
                         {
-                            foundZip = parentPath;
+                            foundZip = besidePackagePath;
                             break;
                         }
                     }
@@ -296,7 +295,7 @@ namespace DallaRex.Updater
                 {
                     launchTarget = new[]
                     {
-                        Path.Combine(targetDir, "DallaRex.exe"),
+                        exePath,
                         @"C:\Program Files\DallaRex\DallaRex.exe",
                         @"C:\Program Files\ZALLENOR SRL OPTIMIZER\DallaRex.exe",
                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DallaRex", "DallaRex.exe"),

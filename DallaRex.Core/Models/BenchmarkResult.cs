@@ -50,15 +50,15 @@ public class BenchmarkComparison
     /// CPU uses "%" as its unit. The absolute part and the percent part are both shown with a
     /// percent sign.
     /// </summary>
-    public string CpuChangeFormatted => FormatDelta(Before?.CpuScore, After?.CpuScore, "+", "%");
-    public string RamChangeFormatted => FormatDelta(Before?.RamThroughputMbS, After?.RamThroughputMbS, "+", " MB/s");
+    public string CpuChangeFormatted => FormatDelta(Before?.CpuScore, After?.CpuScore, "%");
+    public string RamChangeFormatted => FormatDelta(Before?.RamThroughputMbS, After?.RamThroughputMbS, " MB/s");
     /// <summary>
     /// Disk change is based on sequential write speed only, not on read speed.
     /// </summary>
-    public string DiskChangeFormatted => FormatDelta(Before?.DiskSeqWriteMbS, After?.DiskSeqWriteMbS, "+", " MB/s");
+    public string DiskChangeFormatted => FormatDelta(Before?.DiskSeqWriteMbS, After?.DiskSeqWriteMbS, " MB/s");
     public string BootTimeChangeFormatted => FormatTimeDelta(Before?.BootTimeSeconds, After?.BootTimeSeconds);
 
-    private static string FormatDelta(double? before, double? after, string posPrefix, string unit)
+    private static string FormatDelta(double? before, double? after, string unit)
     {
         // Returns "N/A" when either side is missing, or when Before is zero or negative, so the
         // percentage never divides by zero.
